@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text.RegularExpressions;
-using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 
 namespace Talnozo.Core;
 
