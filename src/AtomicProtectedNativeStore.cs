@@ -74,8 +74,8 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
    catch{observation=observation with{Result=NativeStoreResult.GateFailure};readSucceeded=true;throw;}
    try
    {
-    // A missing file is not an error; it yields a fresh default state.
-    if(!File.Exists(path)){readSucceeded=true;return new NativeStoredState();}
+    // A missing file is not an error; it yields no state (null), as a new profile has none yet.
+    if(!File.Exists(path)){readSucceeded=true;return null;}
     observation=observation with{FilePresent=true};
     byte[]bytes;
     // The buffer is sized to the length at open time. Any further byte means the file grew
@@ -86,7 +86,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
     var plain=protector.Unprotect(bytes);
     try
     {
-     var state=NativeStateCodec.Decode(plain);observation=observation with{Result=NativeStoreResult.Success};readSucceeded=true;return state;
+     var state=NativeStateCodec.Decode(plain);observation=observation with{Result=NativeStoreResult.Completed};readSucceeded=true;return state;
     }catch(NativeProtocolException){observation=observation with{Result=NativeStoreResult.ProtocolCorrupt};readSucceeded=true;throw;}catch{observation=observation with{Result=NativeStoreResult.Failed};readSucceeded=true;throw;}
     finally{CryptographicOperations.ZeroMemory(plain);}
    }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};readSucceeded=true;throw;}
@@ -130,7 +130,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
       // In create mode the move does not overwrite, so an existing state file makes creation fail
       // instead of being replaced.
       if(createOnly)File.Move(temp,path);else File.Move(temp,path,true);
-      observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow,LastWriteUtc=File.GetLastWriteTimeUtc(path),Result=NativeStoreResult.Success};writeSucceeded=true;
+      observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow,LastWriteUtc=File.GetLastWriteTimeUtc(path),Result=NativeStoreResult.Completed};writeSucceeded=true;
      }catch{observation=observation with{FilePresent=File.Exists(temp)||File.Exists(path),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:File.Exists(path)?new FileInfo(path).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=NativeStoreResult.ReplaceFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation){};}
     }
     finally
@@ -144,7 +144,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
       var removal=BeginObservation(NativeStoreStage.TemporaryRemoval);var removalComplete=false;
       try
       {
-       File.Delete(temp);removal=removal with{FilePresent=false,Result=NativeStoreResult.Success};removalComplete=true;
+       File.Delete(temp);removal=removal with{FilePresent=false,Result=NativeStoreResult.Completed};removalComplete=true;
        // After a leftover temporary file is removed while a state file exists, the write is
        // reported as CleanupFailure.
        if(File.Exists(path))

@@ -16,6 +16,8 @@ internal static class RuntimeCompat
 
     internal static bool IsWindows => RuntimeInformation.IsOSPlatform(OSPlatform.Windows);
 
+    internal static FileOptions AsyncFileOptions => FileOptions.Asynchronous;
+
     internal static int Clamp(int value, int minimum, int maximum)
     {
         if (minimum > maximum) throw new ArgumentException("Minimum cannot exceed maximum.");

@@ -20,7 +20,7 @@ public enum LicenseState { SignedOut, Connecting, TrialActive, Permanent, Expire
 
 public enum AccountEntryMode { Loading, SignIn, Pairing, Verifying, Licensed, RetainedReadOnly, TrialEnded }
 
-public enum AccountUiState { SignedOut, Pairing, Connected, Permanent, Expired, NetworkError, Revoked, RecoveryRequired, OwnerOnly, Trial }
+public enum AccountUiState { SignedOut, Pairing, Connected, Permanent, Expired, NetworkError, Revoked, RecoveryRequired, OwnerOnly, Trial, TrialUnavailable, ProfileFailed, Error }
 
 public enum AccountTimeKind { None, Days, LessThanDay, Expired }
 
@@ -34,7 +34,7 @@ public enum LeaseVerificationFailure
 
 public enum AccountDiagnosticSink
 {
-    Unconfigured, Written, Failed
+    Unconfigured, Written, Failed, Discarded
 }
 
 /// <summary>
@@ -110,6 +110,12 @@ public interface IEntitlementVerificationAdapter
     /// </summary>
     Task<LicenseState> VerifyAsync(ReadOnlyMemory<byte> envelope, System.Threading.CancellationToken cancellation);
 }
+
+/// <summary>
+/// A signed-in installation's session, as a pairing completes it; the native client's StoredSession
+/// is one.
+/// </summary>
+public interface IInstallationSession { }
 
 public interface IAccountDispatcher
 {

@@ -24,8 +24,8 @@ public sealed class AccountEntryDecision
                 ? AccountEntryMode.RetainedReadOnly : initialMode;
         }
     }
-    public bool BlocksContent => Mode is AccountEntryMode.Loading or AccountEntryMode.Candidate
-        or AccountEntryMode.Pending or AccountEntryMode.Verifying or AccountEntryMode.TrialEnded;
+    public bool BlocksContent => Mode is AccountEntryMode.Loading or AccountEntryMode.SignIn
+        or AccountEntryMode.Pairing or AccountEntryMode.Verifying or AccountEntryMode.TrialEnded;
     public bool IsReadOnly => Mode == AccountEntryMode.RetainedReadOnly;
     public bool Allows(Feature feature)
         => !BlocksContent && new FeatureGatePolicy().Allows(feature,
@@ -63,10 +63,10 @@ public sealed class AccountEntryPolicy
         // The service runs in enforcement mode, so the published access is checked against the
         // clock and its expiry right away.
         evidence.PublishVerifiedAccess(access, access is null ? LicenseState.SignedOut : access.Kind);
-        if (evidence.State is LicenseState.Trial or LicenseState.Licensed or LicenseState.OfflineValid)
+        if (evidence.State is LicenseState.TrialActive or LicenseState.Permanent or LicenseState.OfflineValid)
             return new(AccountEntryMode.Licensed,
                 () => currentGeneration == generation
-                    && evidence.State is LicenseState.Trial or LicenseState.Licensed or LicenseState.OfflineValid,
+                    && evidence.State is LicenseState.TrialActive or LicenseState.Permanent or LicenseState.OfflineValid,
                 TrialExpired);
 
         // With no current access, an expired trial still ranks ahead of verifying, pending or
@@ -79,7 +79,7 @@ public sealed class AccountEntryPolicy
             || view.State is AccountUiState.Expired or AccountUiState.TrialUnavailable
                 or AccountUiState.ProfileFailed or AccountUiState.Error)
             return new(AccountEntryMode.RetainedReadOnly, null, TrialExpired);
-        return new(local.HasPending || view.Busy ? AccountEntryMode.Pending : AccountEntryMode.Candidate);
+        return new(local.HasPending || view.Busy ? AccountEntryMode.Pairing : AccountEntryMode.SignIn);
 
         bool TrialExpired()
         {
@@ -92,7 +92,7 @@ public sealed class AccountEntryPolicy
             if (!blockExpiredTrial || currentGeneration != generation
                 || !local.HasSession || !local.IsOwner || local.SessionExpired || local.RecoveryOnly ||
                 local.HasPending || local.PendingExpired || view.State is not AccountUiState.Connected and not AccountUiState.Expired and not AccountUiState.Trial
-                || (local.LocalDiagnostic.Category is not NativeDiagnostic.Success and not NativeDiagnostic.Expired)
+                || (local.LocalDiagnostic.Category is not NativeDiagnostic.None and not NativeDiagnostic.Expired)
                 || local.TrialExpiration is not { } clock || observedAt < clock.ObservedAt
                 || !clock.SessionCurrentAt(observedAt)) return false;
             // A clock flagged as rolled back never reports a trial as ended.

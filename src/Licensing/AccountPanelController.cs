@@ -26,9 +26,9 @@ async Task Present(AccountLocalSnapshot local,NativeResult result=null){
 // Order matters: pending or expired pairing outranks session state, and access denial outranks
 // lease checks. A recovery-only snapshot then overrides everything.
 var state=local.PendingExpired?AccountUiState.Expired:local.HasPending?AccountUiState.Pairing
-:local.SessionExpired?AccountUiState.Expired:local.HasSession&&!local.IsOwner&&!local.GeneralAccount?AccountUiState.AccessDenied
-   :local.VerifiedPermanentLease?AccountUiState.SignedInPermanent:local.VerifiedTrialLease?AccountUiState.SignedInTrial
-   :local.HasSession?AccountUiState.SignedIn:AccountUiState.SignedOut;
+:local.SessionExpired?AccountUiState.Expired:local.HasSession&&!local.IsOwner&&!local.GeneralAccount?AccountUiState.OwnerOnly
+   :local.VerifiedPermanentLease?AccountUiState.Permanent:local.VerifiedTrialLease?AccountUiState.Trial
+   :local.HasSession?AccountUiState.Connected:AccountUiState.SignedOut;
 state=local.RecoveryOnly?AccountUiState.RecoveryRequired:state;
 var key=result is null?View.DetailKey:NativeDiagnostics.DetailKey(result.Diagnostic);
 // A plain refresh with verified access clears the detail, unless the detail was set by an
@@ -65,9 +65,9 @@ Startup.Record(AccountStartupStage.AttachRequested);
 var disposedBeforeAttach=false;
 lock(sync){disposedBeforeAttach=disposed;if(!disposed)view=view with{Attached=true};}
 if(disposedBeforeAttach){Startup.Record(AccountStartupStage.AttachDisposed);return Task.CompletedTask;}
-return Run("local",async ct=>{Startup.Record(AccountStartupStage.LocalLoadBegin);
+return Run("local",async ct=>{Startup.Record(AccountStartupStage.LoadLocalBegin);
 var local=await backend.LoadLocal(ct).ConfigureAwait(false);
-Startup.Record(AccountStartupStage.LocalLoadReady,default,local.VerifiedAccess is not null);
+Startup.Record(AccountStartupStage.LoadLocalCompleted,default,local.VerifiedAccess is not null);
 await Present(local).ConfigureAwait(false);});}
 public void Detach(){
 CancellationTokenSource cancellation;
@@ -250,7 +250,7 @@ if(kind=="local")Startup.Record(AccountStartupStage.AttachFailed);
 // a generic retry message.
 var diagnostic=exception is NativeLocalDiagnosticException local?local.Diagnostic:
    kind=="local"?(backend?.LocalDiagnostic??new())with{
-      Check=backend is null?NativeLocalCheck.ClrFactory:NativeLocalCheck.ClrAttach,
+      Check=backend is null?NativeLocalCheck.Factory:NativeLocalCheck.Presentation,
       Category=NativeDiagnostic.LocalState}:null;
 ClearUncertainAccess(diagnostic);}
 if(cancelled){

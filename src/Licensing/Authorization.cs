@@ -102,9 +102,9 @@ public sealed class FeatureGateService
         if (rollback) return LicenseState.Unavailable;
         // States without an access grant pass through unchanged; only granting states need
         // evidence and an expiry check.
-        if (snapshot.State is not (LicenseState.Trial or LicenseState.Licensed or LicenseState.OfflineValid)) return snapshot.State;
+        if (snapshot.State is not (LicenseState.TrialActive or LicenseState.Permanent or LicenseState.OfflineValid)) return snapshot.State;
         // A granting state needs matching evidence. OfflineValid may sit on a lease of any kind,
-        // but Trial or Licensed must match the lease's own kind.
+        // but TrialActive or Permanent must match the lease's own kind.
         if (snapshot.Access is not { } access || (snapshot.State != LicenseState.OfflineValid && access.Kind != snapshot.State)) return LicenseState.Unavailable;
         // Expiry is inclusive: at now == ExpiresAt the state is already Expired.
         return now >= access.ExpiresAt ? LicenseState.Expired : snapshot.State;

@@ -171,7 +171,7 @@ public sealed class FeatureGatePolicy
         // Undefined enum values are denied even when enforcement is off.
         if (!Enum.IsDefined(feature) || !Enum.IsDefined(state)) return false;
         // With enforcement off, or for a non-premium feature, every defined state passes; premium
-        // features need Trial, Entitled or OfflineValid.
-        return !enforcementEnabled || !premium.Contains(feature) || state is LicenseState.Trial or LicenseState.Entitled or LicenseState.OfflineValid;
+        // features need TrialActive, Permanent or OfflineValid.
+        return !enforcementEnabled || !premium.Contains(feature) || state is LicenseState.TrialActive or LicenseState.Permanent or LicenseState.OfflineValid;
     }
 }

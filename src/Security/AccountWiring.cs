@@ -58,14 +58,14 @@ namespace Talnozo.Security {
             string root=NativeLocalDiagnostic.OrdinaryRoot(Environment.GetFolderPath(
                 Environment.SpecialFolder.LocalApplicationData));INativeStateStore store=
                 new AtomicProtectedNativeStore(root,new DpapiNativeProtector("talnozo-native-local-state-v1"),
-                OrdinaryPersistentAccount?NativeAccountMode.OrdinaryProtectedCache:
+                OrdinaryPersistentAccount?NativeAccountMode.Ordinary:
                 NativeAccountMode.DisposableNoCache,startup.ControllerInstance,startup.ObserveStore);
             string ownerStore=Path.Combine(root,"native-session.bin");
             // Stored-session presence is re-checked on each call, so a session file deleted at
             // runtime is seen without restarting.
             FreshPilotInstallationBoundary fresh=null;Func<bool> hasStored=()=>File.Exists(ownerStore);
             Clock clock=new Clock();HttpNativeTransport transport=new HttpNativeTransport(
-                new HttpClientHandler(),cancelGrace:null);PublicRsaJwk key;try{key=
+                new HttpClientHandler(),requestTimeout:null);PublicRsaJwk key;try{key=
                 ProductionLicensePin.GetValidatedKey();}catch{transport.Dispose();
                 // Key failures are reported as a local diagnostic tagged with the
                 // key-initialization check, not as the raw exception.
@@ -80,7 +80,7 @@ namespace Talnozo.Security {
                 new DpapiNativeProtector("talnozo-native-installation-identity-v1")):null;
 			return new NativeAccountBackend(new NativeClient(transport,store,
                 clock,new SystemNativeDelay(),new CryptoNativeRandom(),new Rs256LeaseVerifier(
-                new Func<PublicRsaJwk>(() => key)),null,fresh,identity),store,clock,
+                new[]{key}),null,fresh,identity),store,clock,
 				"",hasStored,transport,true,null,null,BrowserHandoffEnabled,
                 GeneralAccountIdentityEnabled);
         }

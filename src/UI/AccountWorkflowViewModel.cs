@@ -158,13 +158,13 @@ public sealed class AccountPaneViewModel : Observable, IDisposable
         // Evaluate is run again on each refresh so that the remaining time and proof expiry move
         // forward with the clock.
         var view = controller.View; timeFrame = view.Local.LicenseEvidence?.Evaluate();
-        // Derived state: NetworkError maps to TemporarilyVerified. Trial and Permanent count only
-        // with the matching verified lease; everything else is NotLicensed.
-        var licenseState = view.State == AccountUiState.NetworkError ? LicenseState.TemporarilyVerified
+        // Derived state: NetworkError maps to OfflineValid. Trial and Permanent count only
+        // with the matching verified lease; everything else is SignedOut.
+        var licenseState = view.State == AccountUiState.NetworkError ? LicenseState.OfflineValid
             : view.State == AccountUiState.Expired ? LicenseState.Expired
             : view.State == AccountUiState.Trial && view.Local.VerifiedTrialLease ? LicenseState.TrialActive
             : view.State == AccountUiState.Permanent && view.Local.VerifiedPermanentLease ? LicenseState.Permanent
-            : LicenseState.NotLicensed;
+            : LicenseState.SignedOut;
         features.PublishVerifiedAccess(
             view.Local.VerifiedAccess, licenseState);
         if (diagnostic) controller.Startup.Record(AccountStartupStage.PanelRefreshed, view.State, view.Local.VerifiedAccess is not null);
@@ -254,5 +254,5 @@ public sealed class CleanAccountBrowser : IAccountBrowser
 
     public void OpenBrowserConnection(BrowserConnectionIntent intent) => intent.Launch(destination => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(destination) { UseShellExecute = true }));
 
-    public void OpenCleanConnectPage() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://talnozo.example/connect-plugin") { UseShellExecute = true });
+    public void OpenCleanConnectPage() => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(NativeWire.ConnectUri) { UseShellExecute = true });
 }

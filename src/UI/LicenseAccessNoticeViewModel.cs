@@ -196,7 +196,7 @@ public sealed class LicenseAccessNoticeViewModel : Observable, IDisposable
             return LicenseAccessNoticeKind.ExpiredOrMissing;
         }
         if (view.State is AccountUiState.Connected or AccountUiState.RecoveryRequired
-            || gateState is LicenseState.Unknown or LicenseState.Unavailable
+            || gateState is LicenseState.Connecting or LicenseState.Unavailable
             || view.Local.PendingExpired)
         {
             return LicenseAccessNoticeKind.Refresh;

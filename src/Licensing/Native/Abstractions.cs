@@ -6,9 +6,9 @@ using System.Threading.Tasks;
 namespace Talnozo.Licensing.Native;
 
 public enum NativeRoute { PairStart, PairStartBrowser, PairExchange, PairCancel, Session, Activate, Refresh, Logout, Account }
-public enum NativeAccountMode { Unknown, Ordinary, OwnerPilot, TrialPilot, FreshPilot }
-public enum NativeOutcome { Ready, Pending, Connected, Verified, Cancelled, Expired, Unavailable, Denied, ProtocolError, Busy, LocalOnlyLogout, LoggedOut, ReconciliationRequired }
-public enum NativeDiagnostic { None, Network, Response, ReceiptBinding, ProofFormat, ProofKey, ProofSignature, ProofClaims, DeviceLimit, AccountMismatch, Expired, Revoked, LocalState, ServerUnavailable, RateLimited, RemoteUnconfirmed, Denied }
+public enum NativeAccountMode { Unknown, Ordinary, OwnerPilot, TrialPilot, FreshPilot, DisposableNoCache }
+public enum NativeOutcome { Ready, Pending, Connected, Verified, Cancelled, Expired, Unavailable, Denied, ProtocolError, Busy, LocalOnlyLogout, LoggedOut, ReconciliationRequired, Stale, Replay, WriteFailed }
+public enum NativeDiagnostic { None, Network, Response, ReceiptBinding, ProofFormat, ProofKey, ProofSignature, ProofClaims, DeviceLimit, AccountMismatch, Expired, Revoked, LocalState, ServerUnavailable, RateLimited, RemoteUnconfirmed, Denied, SessionInvalid }
 /// <summary>
 /// Local checks are separate from the server-side NativeDiagnostic; None and Ready are distinct
 /// values.
@@ -38,6 +38,6 @@ public interface IPilotStateJournal : IDisposable { void VerifyOwned(); byte[] R
 /// one pilot directory.
 /// </summary>
 public interface IFreshPilotFileSystem { string LocalApplicationData { get; } IPilotDirectoryPin PinDirectory(string path); bool DirectoryExists(string path); void CreateDirectoryExclusive(string path); IDisposable ClaimFileExclusive(string root); IReadOnlyList<string> EntryNames(string root); IPilotStateJournal CreateJournalExclusive(string root); }
-public enum NativeStoreResult { Completed, Missing, Failed, Cancelled }
-public enum NativeStoreStage { Read, Create, Save }
+public enum NativeStoreResult { Completed, Missing, Failed, Cancelled, GateFailure, ProtocolCorrupt, ProtectionFailure, TemporaryWriteFailure, TemporaryFlushFailure, ReplaceFailure, CleanupFailure }
+public enum NativeStoreStage { Read, Create, Save, TemporaryRemoval }
 public interface IWebsitePluginSecurity { Task DeactivateOwnDeviceAsync(OwnDeviceDeactivation request, CancellationToken cancellation); Task RevokeAllPluginSessionsAsync(RevokeAllPluginSessions request, CancellationToken cancellation); }

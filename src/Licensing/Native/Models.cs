@@ -255,7 +255,7 @@ namespace Talnozo.Licensing.Native
         /// receipt.
         /// </summary>
         [JsonIgnore] public string UserCode { get; init; } = string.Empty;
-        public string VerificationUri => "https://account.example/connect-plugin";
+        public string VerificationUri => NativeWire.ConnectUri;
         public required string FlowId { get; init; }
         public required string SessionId { get; init; }
         public bool BrowserMode { get; init; }
@@ -398,7 +398,7 @@ namespace Talnozo.Licensing.Native
         public required long LastPollAt { get; set; }
     }
 
-    public sealed class StoredSession : RedactedModel
+    public sealed class StoredSession : RedactedModel, IInstallationSession
     {
         public required SessionReceipt Receipt { get; init; }
         [JsonIgnore] public required string Secret { get; init; }

@@ -151,7 +151,7 @@ public sealed class NativeClient
     [System.Text.Json.Serialization.JsonIgnore]
     public string? PairingDisplayCode => state?.Pending?.Receipt.UserCode;
     public string PairingBrowserUri =>
-        "https://plugin.example/connect-plugin";
+        NativeWire.ConnectUri;
     public bool NeedsSessionReconciliation =>
         state?.Reconciliation is not null || state?.Quarantined == true;
     private long Now => clock.Now;
@@ -209,8 +209,6 @@ public sealed class NativeClient
         verified = null!;
         check = NativeLocalCheck.StorageFaulted;
         category = NativeDiagnostic.LocalState;
-        if (runtimeIdentity && expectedSubject is null && !allowRuntimeBootstrap)
-            return false;
         if (storageFaulted) return false;
         if (state?.Quarantined == true || state?.Reconciliation is not null)
         {
@@ -224,11 +222,11 @@ public sealed class NativeClient
         // A stored last-seen time later than the clock means the clock went backwards; no cached
         // proof is trusted until it catches up.
         if (state.LastSeenUtc > Now) return false;
-        check = session.Receipt.ExpiresAt <= Now ? NativeLocalCheck.SessionExpired : NativeLocalCheck.SessionInvalid;
+        check = session.Receipt.ExpiresAt <= Now ? NativeLocalCheck.SessionExpired : NativeLocalCheck.SessionTiming;
         if (!SessionCurrent(session.Receipt))
         {
             category = check == NativeLocalCheck.SessionExpired
-                ? NativeDiagnostic.SessionExpired
+                ? NativeDiagnostic.Expired
                 : NativeDiagnostic.SessionInvalid;
             return false;
         }
@@ -244,7 +242,8 @@ public sealed class NativeClient
         }
         check = NativeLocalCheck.AccountBinding;
         category = NativeDiagnostic.AccountMismatch;
-        if (UnexpectedSubject(session.Receipt)) return false;
+        // A runtime profile whose account is not yet confirmed has no bound subject to match.
+        if (UnexpectedSubject(session.Receipt) || (runtimeIdentity && expectedSubject is null && !allowRuntimeBootstrap)) return false;
         check = NativeLocalCheck.LicenseKind;
         category = NativeDiagnostic.ProofClaims;
         if (session.Receipt.License?.State is not ("trial" or "permanent")) return false;
@@ -641,10 +640,10 @@ public sealed class NativeClient
             // Only digests of these secrets go on the wire. The verifier, state and secret stay on
             // disk to prove the flow later.
             string verifierText = NativeSecrets.NewSecret(random), stateText = NativeSecrets.NewSecret(random), secret = NativeSecrets.NewSecret(random);
-            var request = new NativeRequest(browser ? NativeRoute.BrowserStart : NativeRoute.Start,
-                NativeWire.Json(new { productId = "talnozo-revit-v1", installationId = state.InstallationId, label,
-                    version, proofChallenge = NativeSecrets.Challenge(verifierText), state = NativeSecrets.StateDigest(stateText),
-                    credentialDigest = NativeSecrets.CredentialDigest(secret) }));
+            var request = new NativeRequest(browser ? NativeRoute.PairStartBrowser : NativeRoute.PairStart,
+                NativeWire.Json(new { client_id = "talnozo-revit-v1", installation_id = state.InstallationId, installation_label = label,
+                    client_version = version, code_challenge = NativeSecrets.Challenge(verifierText), state_digest = NativeSecrets.StateDigest(stateText),
+                    credential_digest = NativeSecrets.CredentialDigest(secret) }));
             browserIntent = null;
             if (browser)
             {
@@ -713,8 +712,8 @@ public sealed class NativeClient
             gate.Release();
         }
     }
-    private byte[] PairProof(PendingPairing p) => NativeWire.Json(new { flowId = p.Receipt.FlowId,
-        proofVerifier = p.Verifier, state = p.State });
+    private byte[] PairProof(PendingPairing p) => NativeWire.Json(new { flow_id = p.Receipt.FlowId,
+        code_verifier = p.Verifier, state = p.State });
     public async Task<NativeResult> PollPairingAsync(CancellationToken cancellation = default)
     {
         if (!await gate.WaitAsync(0, cancellation).ConfigureAwait(false)) return new NativeResult(NativeOutcome.Busy);
@@ -1273,7 +1272,7 @@ public sealed class NativeClient
                 pairingDispatched = true;
                 var response = await Send(new NativeRequest(action == "activate"
                     ? NativeRoute.Activate : NativeRoute.Refresh,
-                    NativeWire.Json(new { requestId = operation.RequestId }), session.Credential),
+                    NativeWire.Json(new { request_id = operation.RequestId }), session.Credential),
                     cancellation).ConfigureAwait(false);
                 if (response.Status == 200 && !response.ProtocolFailure && !response.NetworkFailure)
                 {
@@ -1396,7 +1395,7 @@ public sealed class NativeClient
                 {
                     var response = await Send(new NativeRequest(
                         NativeRoute.Logout,
-                        NativeWire.Json(new { cancel = true }),
+                        NativeWire.Json(new { release_slot = true }),
                         target.Credential),
                         cancellation).ConfigureAwait(false);
                     if (response.Status == 200 && !response.NetworkFailure && !response.ProtocolFailure)

@@ -8,9 +8,9 @@ public static class NativeStateCodec
  /// </summary>
  static object Start(PairStartReceipt r)=>new{flow_id=r.FlowId,session_id=r.SessionId,user_code=r.UserCode,verification_uri=r.VerificationUri,expires_at=r.ExpiresAt,expires_in=600,interval=5};
  /// <summary>
- /// The nested license object carries its own schema number, separate from the root schema.
+ /// The nested license object carries max_devices, which Decode requires to be 2.
  /// </summary>
- static object? License(LicenseSnapshot? r)=>r is null?null:new{state=r.State,trial_started_at=r.TrialStartedAt,trial_expires_at=r.TrialExpiresAt,schema=2};
+ static object? License(LicenseSnapshot? r)=>r is null?null:new{state=r.State,trial_started_at=r.TrialStartedAt,trial_expires_at=r.TrialExpiresAt,max_devices=2};
  static object Receipt(SessionReceipt r)=>new{session_id=r.SessionId,user_id=r.UserId,installation_id=r.InstallationId,created_at=r.CreatedAt,expires_at=r.ExpiresAt,repeated=r.Repeated,device_id=r.DeviceId,license=License(r.License)};
  public static byte[] Encode(NativeStoredState state)
  {
@@ -71,7 +71,7 @@ public static class NativeStateCodec
     // A browser-mode receipt is rebuilt from flow and session ids alone. It must carry an empty
     // user code and the exact fixed verification URI, expires_in and interval values that Encode
     // writes, or it is rejected.
-    if(NativeWire.Text(value.GetProperty("user_code"))!="" || NativeWire.Text(value.GetProperty("verification_uri"))!="https://connect.example/connect-plugin" || NativeWire.Integer(value.GetProperty("expires_in"))!=600 || NativeWire.Integer(value.GetProperty("interval"))!=5)throw new NativeProtocolException();
+    if(NativeWire.Text(value.GetProperty("user_code"))!="" || NativeWire.Text(value.GetProperty("verification_uri"))!=NativeWire.ConnectUri || NativeWire.Integer(value.GetProperty("expires_in"))!=600 || NativeWire.Integer(value.GetProperty("interval"))!=5)throw new NativeProtocolException();
     receipt=new PairStartReceipt{FlowId=NativeWire.Uuid(value.GetProperty("flow_id")),SessionId=NativeWire.Uuid(value.GetProperty("session_id")),BrowserMode=true,ExpiresAt=NativeWire.Epoch(value.GetProperty("expires_at"))};
    }
    else receipt=NativeWire.ReadStart(JsonSerializer.SerializeToUtf8Bytes(pending.GetProperty("receipt")));

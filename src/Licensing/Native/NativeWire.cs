@@ -5,7 +5,7 @@ using System.Text;using System.Text.Json;using System.Text.RegularExpressions;
 /// type for malformed, oversized or unexpected data. SafeInteger is 2^53-1, the largest integer a
 /// double holds exactly; SessionSeconds is 30 days and TrialSeconds 14 days.
 /// </summary>
-public static class NativeWire{public const string ConnectUri="https://portal.example/connect-plugin";public const int JsonLimit=4096;const long SafeInteger=9007199254740991;public const long SessionSeconds=2592000;public const long TrialSeconds=1209600;static readonly UTF8Encoding Utf8=new(false,true);static readonly Regex Id=new(@"\A[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}\z",RegexOptions.CultureInvariant);
+public static class NativeWire{public const string ConnectUri="https://portal.example/connect-plugin";public const int JsonLimit=4096;const long SafeInteger=9007199254740991;public const long JavaScriptInteger=SafeInteger;public const long SessionSeconds=2592000;public const long TrialSeconds=1209600;static readonly UTF8Encoding Utf8=new(false,true);static readonly Regex Id=new(@"\A[0-9a-f]{8}-[0-9a-f]{4}-[1-5][0-9a-f]{3}-[89ab][0-9a-f]{3}-[0-9a-f]{12}\z",RegexOptions.CultureInvariant);
 /// <summary>
 /// Maps each HTTP status to the only error codes accepted with it; a status missing here, or a code
 /// listed under another status, is rejected.
@@ -81,7 +81,7 @@ return new PairStartReceipt{FlowId=Uuid(r.GetProperty("flow_id")),SessionId=Uuid
 /// The complete browser URI must be the connect page with a handoff fragment holding one canonical
 /// 32-byte secret, and nothing after it.
 /// </summary>
-public static string BrowserUri(string value){const string prefix="https://portal.example/connect-plugin#talnozo-handoff=";if(!value.StartsWith(prefix,StringComparison.Ordinal))throw new NativeProtocolException();Secret(value.Substring(prefix.Length));return value;}
+public static string BrowserUri(string value){const string prefix=ConnectUri+"#talnozo-handoff=";if(!value.StartsWith(prefix,StringComparison.Ordinal))throw new NativeProtocolException();Secret(value.Substring(prefix.Length));return value;}
 public static(PairStartReceipt,BrowserConnectionIntent)ReadBrowserStart(byte[] body){using var d=Document(body);var r=d.RootElement;Exact(r,"flow_id","session_id","verification_uri","verification_uri_complete","expires_at","expires_in","interval");
 if(Text(r.GetProperty("verification_uri"))!=ConnectUri||Integer(r.GetProperty("expires_in"))!=600||Integer(r.GetProperty("interval"))!=5)throw new NativeProtocolException();
 return(new PairStartReceipt{FlowId=Uuid(r.GetProperty("flow_id")),SessionId=Uuid(r.GetProperty("session_id")),BrowserMode=true,ExpiresAt=Epoch(r.GetProperty("expires_at"))},new BrowserConnectionIntent(Text(r.GetProperty("verification_uri_complete")),Epoch(r.GetProperty("expires_at")))); }
