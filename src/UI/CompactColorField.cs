@@ -1,4 +1,3 @@
-using Talnozo.Architecture;
 using Talnozo.ColorPicking;
 using Talnozo.Compatibility;
 using Talnozo.Licensing;
@@ -60,7 +59,7 @@ public sealed class CompactColorField : Grid
         {
             // Enter only closes the palette when the text parses; with invalid text the key is
             // left unhandled.
-            if (e.Key == Key.Enter && ScreenColor.TryParseValue(Input.Text, out _)) { ClosePalette(); e.Handled = true; }
+            if (e.Key == Key.Enter && ScreenColor.TryParseValue(Input.Text, out var _)) { ClosePalette(); e.Handled = true; }
         };
         Unloaded += (_, _) => ClosePalette();
     }

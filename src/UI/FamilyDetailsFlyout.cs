@@ -28,6 +28,43 @@ namespace Talnozo.UI
         private bool working;
         private bool closing;
 
+        public FamilyDetailsFlyout(BrowserViewModel model, FamilyViewModel family) : base(model, 300, 560)
+        {
+            this.family = family;
+            Title = model.Text["Details"];
+            originalCategory = family.Data.Category;
+            originalRooms = string.Join(", ", family.Data.EffectiveRooms);
+            originalTags = string.Join(", ", family.Data.Tags);
+            originalImage = pendingImage = family.Data.CustomImage;
+            var body = new StackPanel();
+            body.Children.Add(new TextBlock { Text = family.Name, FontSize = 17, FontWeight = FontWeights.Medium, TextTrimming = TextTrimming.CharacterEllipsis, Margin = new Thickness(0, 0, 0, 10) });
+            image = new Image { Height = 160, Stretch = System.Windows.Media.Stretch.Uniform };
+            body.Children.Add(image);
+            var actions = new Grid { Margin = new Thickness(0, 6, 0, 0) };
+            for (var i = 0; i < 3; i++) actions.ColumnDefinitions.Add(new ColumnDefinition());
+            Action(actions, 0, "Image", "ChangeImage", Browse);
+            Action(actions, 1, "Reset", "UseSavedPreview", ResetImage);
+            Action(actions, 2, "Refresh", "RefreshPreviews", InspectFamily);
+            body.Children.Add(actions);
+            error = new TextBlock { FontSize = 12, TextWrapping = TextWrapping.Wrap, Visibility = Visibility.Collapsed, Margin = new Thickness(0, 4, 0, 0) };
+            error.SetResourceReference(TextBlock.ForegroundProperty, "FavoriteRed");
+            body.Children.Add(error);
+            category = Box(body, model.Text["Category"], originalCategory, model.Text["CustomCategoryHint"]);
+            rooms = Box(body, model.Text["Rooms"], originalRooms, model.Text["CommaHint"]);
+            tags = Box(body, model.Text["Tags"], originalTags, model.Text["CommaHint"]);
+            var save = new Button { Content = model.Text["Save"], HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 14, 0, 0), Style = (Style)FindResource("Primary") };
+            save.Click += SaveClicked;
+            body.Children.Add(save);
+            Frame.Child = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+            // The card's own image is shown first: the custom image if any, else the preview.
+            Loaded += async (_, __) =>
+            {
+                var source = await Model.Thumbnails.Load(new ThumbnailRequest(originalImage, family.Data.PreviewImage, Model.TransparentPreviews, 0, false));
+                if (IsVisible && pendingImage == originalImage) image.Source = source;
+            };
+            Wire();
+        }
+
         public bool TrySaveAndClose()
         {
             // A blocked flyout refuses to close, and callers get false.

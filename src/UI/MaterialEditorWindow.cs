@@ -16,7 +16,6 @@ using Talnozo.ColorPicking;
 using Talnozo.Compatibility;
 using Talnozo.Core;
 using Talnozo.Licensing;
-using Talnozo.Projects;
 
 namespace Talnozo.UI;
 public sealed class MaterialEditorWindow : AnchoredEditor

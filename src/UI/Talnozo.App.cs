@@ -1022,9 +1022,9 @@ public sealed class BrowserViewModel : Observable, IDisposable
     {
         if (paintingMaterial || IsImporting || IsTransferring) return;
         if (host is not IMaterialPaintHost paintHost) throw new InvalidOperationException(Text["MaterialEditorUnavailable"]);
-        // Removing paint is gated by the eyedrop feature, and painting by the paint feature.
-        if (!Features.Allows(remove ? Feature.EyedropFaceMaterial : Feature.PaintFaceMaterial))
-            throw new FeatureAccessDeniedException(remove ? Feature.EyedropFaceMaterial : Feature.PaintFaceMaterial);
+        // Removing paint is gated by the RemovePaint feature, and painting by the Paint feature.
+        if (!Features.Allows(remove ? Feature.RemovePaint : Feature.Paint))
+            throw new FeatureAccessDeniedException(remove ? Feature.RemovePaint : Feature.Paint);
         paintingMaterial = true;
         try
         {
@@ -1183,7 +1183,7 @@ public sealed class BrowserViewModel : Observable, IDisposable
         MotionChanged(); LayoutChanged(); UpdateFacets(); AnnounceSection(); Refresh(); RebuildCollections(); RebuildWatchers();
     }
 
-    public void CommitLibraryImport(LibraryBundle bundle, IReadOnlyList<(Family Existing, Family Imported)> conflicts, bool replace)
+    public void CommitLibraryImport(LibraryBundle bundle, IReadOnlyList<(Family Incoming, Family Existing)> conflicts, bool replace)
     {
         // The merge works on a clone, and the clone is saved before Data is swapped. A failed save
         // leaves the current catalog and UI unchanged.
