@@ -115,6 +115,6 @@ public sealed class RoomIconView : Control
             image.Freeze();
             return image;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or FileFormatException or InvalidOperationException) { return null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or FileFormatException or InvalidOperationException or System.Runtime.InteropServices.ExternalException) { return null; }
     }
 }

@@ -86,7 +86,7 @@ public sealed class ThumbnailCache(string directory) : IDisposable
             using (var file = new FileStream(stored, FileMode.Create, FileAccess.Write, FileShare.None)) encoder.Save(file);
             return image;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or InvalidOperationException) { return null; }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or NotSupportedException or ArgumentException or InvalidOperationException or FormatException or System.Runtime.InteropServices.ExternalException) { return null; }
     }
 
     static BitmapSource Decode(string path, bool full)
