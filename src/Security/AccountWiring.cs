@@ -26,6 +26,10 @@ namespace Talnozo.Security {
         private static string ReadProcess(string name)=>Environment.GetEnvironmentVariable(
             name,EnvironmentVariableTarget.Process);
         private static bool BackendReady()=>true;
+        /// <summary>
+        /// The account server's handler; a program that plays Revit's part hands in a stand-in.
+        /// </summary>
+        public static Func<HttpMessageHandler> AccountServer { get; set; } = () => new HttpClientHandler();
         public static string CandidateProfileRoot=>"";
         public static AccountStartupTrace CreateDiagnostics(Func<Exception,bool> log = null,
             string logPath = "", Action<string> marker = null) {
@@ -65,7 +69,7 @@ namespace Talnozo.Security {
             // runtime is seen without restarting.
             FreshPilotInstallationBoundary fresh=null;Func<bool> hasStored=()=>File.Exists(ownerStore);
             Clock clock=new Clock();HttpNativeTransport transport=new HttpNativeTransport(
-                new HttpClientHandler(),requestTimeout:null);PublicRsaJwk key;try{key=
+                AccountServer(),requestTimeout:null);PublicRsaJwk key;try{key=
                 ProductionLicensePin.GetValidatedKey();}catch{transport.Dispose();
                 // Key failures are reported as a local diagnostic tagged with the
                 // key-initialization check, not as the raw exception.

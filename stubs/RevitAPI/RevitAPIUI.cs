@@ -48,6 +48,8 @@ namespace Autodesk.Revit.UI
     public sealed class DockablePane
     {
         bool shown;
+        /// <summary>Not Revit API: the element its provider set up, for a program that plays Revit's part to show.</summary>
+        public object FrameworkElement { get; internal init; }
         public void Show() => shown = true;
         public bool IsShown() => shown;
     }
@@ -94,7 +96,7 @@ namespace Autodesk.Revit.UI
         public void RaiseIdling() => Idling?.Invoke(session, new Events.IdlingEventArgs());
         /// <summary>Revit asks the provider for the pane's setup as it registers it.</summary>
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider)
-        { var data = new DockablePaneProviderData(); provider.SetupDockablePane(data); session.Panes.Add(id.Guid, new DockablePane()); }
+        { var data = new DockablePaneProviderData(); provider.SetupDockablePane(data); session.Panes.Add(id.Guid, new DockablePane { FrameworkElement = data.FrameworkElement }); }
         public void CreateRibbonTab(string tabName) { if (!session.Tabs.Add(tabName)) throw new Exceptions.ArgumentException("The tab already exists."); }
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
             => session.Tabs.Contains(tabName) ? new RibbonPanel(panelName) : throw new Exceptions.ArgumentException("The tab does not exist.");
