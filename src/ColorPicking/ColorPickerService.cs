@@ -142,7 +142,7 @@ internal sealed class ColorPickerService : IDisposable
         status.SetResourceReference(TextBlock.ForegroundProperty, "FavoriteRed");
         var recent = new WrapPanel { ToolTip = Text("RecentColors") };
         var favorites = new WrapPanel { AllowDrop = true, MinHeight = 24, Background = Brushes.Transparent };
-        var size = new Slider { Minimum = 20, Maximum = 44, TickFrequency = 2, IsSnapToTickEnabled = true, ToolTip = Text("SwatchSize") };
+        var size = new ComboBox { ItemsSource = ColorSwatchSizes.All, Width = 70, ToolTip = Text("SwatchSize") };
         bool rendering = false;
 
         void Apply(ScreenColor color)
@@ -160,19 +160,15 @@ internal sealed class ColorPickerService : IDisposable
             e.Handled = true;
             if (e.Data.GetData(typeof(string)) is string value && ScreenColor.TryParse(value, out ScreenColor color) && Allowed(premiumEnabled, Feature.PremiumColors)) Render(store.MoveFavorite(color, before));
         }
-        Button Swatch(ScreenColor color, int side)
+        Button Swatch(ScreenColor color, int side) => new()
         {
-            var button = new Button
-            {
-                Width = side, Height = side, Padding = new Thickness(0), Margin = new Thickness(2), BorderThickness = new Thickness(0), ToolTip = color.Hex,
-                Content = new Border { Background = new SolidColorBrush(Color.FromRgb(color.Red, color.Green, color.Blue)), CornerRadius = new CornerRadius(4), Width = side - 4, Height = side - 4 }
-            };
-            return button;
-        }
+            Width = side, Height = side, Padding = new Thickness(0), Margin = new Thickness(2), BorderThickness = new Thickness(0), ToolTip = color.Hex,
+            Content = new Border { Background = new SolidColorBrush(Color.FromRgb(color.Red, color.Green, color.Blue)), CornerRadius = new CornerRadius(4), Width = side - 4, Height = side - 4 }
+        };
         void Render(ColorLibrary library)
         {
             rendering = true;
-            size.Value = library.SwatchSize;
+            size.SelectedItem = library.SwatchSize;
             rendering = false;
             recent.Children.Clear();
             foreach (var color in library.Recent)
@@ -206,7 +202,7 @@ internal sealed class ColorPickerService : IDisposable
             group.ToolTip = Text(library.AutoSortFavorites ? "ColorsGrouped" : "GroupColors");
         }
 
-        hex.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; ApplyHex(); } };
+        hex.PreviewKeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; ApplyHex(); } };
         apply.Click += (_, _) => ApplyHex();
         pick.Click += async (_, _) =>
         {
@@ -222,7 +218,8 @@ internal sealed class ColorPickerService : IDisposable
         };
         group.Click += (_, _) => { if (Allowed(premiumEnabled, Feature.PremiumColors)) Render(store.GroupFavorites()); };
         favorites.Drop += (_, e) => Move(e, null);
-        size.ValueChanged += (_, _) => { if (!rendering && Allowed(premiumEnabled, Feature.PremiumColors)) Render(store.SetSwatchSize((int)size.Value)); };
+        // A refused change shows the stored size again.
+        size.SelectionChanged += (_, _) => { if (!rendering && size.SelectedItem is int value) Render(Allowed(premiumEnabled, Feature.PremiumColors) ? store.SetSwatchSize(value) : store.Load()); };
 
         var tools = new DockPanel { Margin = new Thickness(0, 4, 0, 0) };
         DockPanel.SetDock(apply, Dock.Right); DockPanel.SetDock(pick, Dock.Right);
@@ -233,6 +230,10 @@ internal sealed class ColorPickerService : IDisposable
         favoriteHeader.Children.Add(new TextBlock { Text = Text("FavoriteColors"), VerticalAlignment = VerticalAlignment.Center });
         var arrange = new TextBlock { Text = Text("ArrangeColors"), TextWrapping = TextWrapping.Wrap, FontSize = 11, Margin = new Thickness(0, 2, 0, 0) };
         arrange.SetResourceReference(TextBlock.ForegroundProperty, "Muted");
+        var sizeRow = new DockPanel { Margin = new Thickness(0, 10, 0, 0) };
+        DockPanel.SetDock(size, Dock.Right);
+        sizeRow.Children.Add(size);
+        sizeRow.Children.Add(new TextBlock { Text = Text("SwatchSize"), VerticalAlignment = VerticalAlignment.Center });
         var content = new StackPanel
         {
             Children =
@@ -241,7 +242,7 @@ internal sealed class ColorPickerService : IDisposable
                 new TextBlock { Text = Text("HexColor") }, tools, status,
                 new TextBlock { Text = Text("RecentColors"), Margin = new Thickness(0, 10, 0, 2) }, recent,
                 favoriteHeader, new ScrollViewer { Content = favorites, MaxHeight = 180, VerticalScrollBarVisibility = ScrollBarVisibility.Auto }, arrange,
-                new TextBlock { Text = Text("SwatchSize"), Margin = new Thickness(0, 10, 0, 0) }, size
+                sizeRow
             }
         };
         var frame = new Border { CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1), Padding = new Thickness(12), Child = content };
@@ -260,7 +261,7 @@ internal sealed class ColorPickerService : IDisposable
     /// </summary>
     private static void Place(Window window, NativeColorDialog target)
     {
-        var bounds = Native.Bounds(target.Handle);
+        if (!Native.GetWindowRect(target.Handle, out var bounds)) return;
         var matrix = PresentationSource.FromVisual(window)?.CompositionTarget?.TransformToDevice ?? Matrix.Identity;
         int width = (int)Math.Ceiling(window.ActualWidth * matrix.M11), height = (int)Math.Ceiling(window.ActualHeight * matrix.M22);
         var area = Native.WorkAreaAt(bounds.Right, bounds.Top);

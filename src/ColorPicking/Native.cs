@@ -64,7 +64,7 @@ internal static class Native
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
     private static extern nint GetWindowLongPtr(nint window, int index);
     [DllImport("user32.dll")]
-    private static extern bool GetWindowRect(nint window, out Rect bounds);
+    internal static extern bool GetWindowRect(nint window, out Rect bounds);
     [DllImport("user32.dll")]
     private static extern bool EnumChildWindows(nint parent, EnumProc callback, nint state);
     [DllImport("user32.dll")]
