@@ -3,6 +3,7 @@
 // with a few materials and fill patterns and a small family library, starts the add-in as Revit
 // would, shows the registered pane in a window, raises Idling on a timer and shuts the add-in down
 // when the window closes. Windows only (WPF).
+using System.IO;
 using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Threading;

@@ -5,6 +5,7 @@
 // licence: activate answers 403 trial_expired and refresh 409 activation_required; it never signs a
 // lease.
 using System.Net;
+using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
