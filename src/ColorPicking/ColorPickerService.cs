@@ -174,7 +174,7 @@ internal sealed class ColorPickerService : IDisposable
             foreach (var color in library.Recent)
             {
                 var button = Swatch(color, library.SwatchSize);
-                button.Click += (_, _) => Apply(color);
+                button.Click += (_, _) => { if (Allowed(premiumEnabled, Feature.PremiumColors)) Apply(color); };
                 recent.Children.Add(button);
             }
             favorites.Children.Clear();
