@@ -42,7 +42,8 @@ namespace Talnozo.Revit {
         }
         public void OnIdle(UIApplication application)=>Observe(application);
         public void DocumentChanged(Document document) { changes++;if(app!=null)Observe(app); }
-        public void Pump() { while(app!=null && queue.TryDequeue(out var work))work(app); }
+        /// <summary>True when work ran: its continuations may queue more, which Revit's next Idling should find.</summary>
+        public bool Pump() { var ran=false;while(app!=null && queue.TryDequeue(out var work)) { work(app);ran=true; } return ran; }
         public void Dispose() { app=null;queue.Clear(); }
 
         private Task<T> Run<T>(Func<UIApplication,T> work) {

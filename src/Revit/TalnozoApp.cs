@@ -87,8 +87,9 @@ namespace Talnozo.Revit {
             }
             if(languageChanged) { languageChanged=false;updateRibbon?.Invoke(); }
             // Pending host work is pumped on every idle tick, even when the sender is not a
-            // UIApplication.
-            Host?.Pump();
+            // UIApplication. Revit raises Idling once per idle spell, so after work ran it is asked
+            // to raise it again for what the work's continuations queue.
+            if(Host?.Pump()==true)e.SetRaiseWithoutDelay();
         }
         private void OnDocumentChanged(object sender,Autodesk.Revit.DB.Events.DocumentChangedEventArgs e) { Host?.DocumentChanged(e.GetDocument()); }
         /// <summary>

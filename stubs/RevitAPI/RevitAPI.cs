@@ -3,7 +3,8 @@
 // its elements in memory; family files cannot be read, so a test or example creates the Document
 // for a path and the application hands that Document out for the path. Document.Add and the
 // settable IsReadOnly, Parameter.IsReadOnly and Family.FamilyCategory build such documents; they
-// are not Revit API. Transactions guard changes and raise DocumentChanged on commit; rollback is
+// are not Revit API, nor are the constructors of Application, Category, elements, FillPattern (with
+// its grids) and Face. Transactions guard changes and raise DocumentChanged on commit; rollback is
 // not modelled.
 using System.Collections;
 using System.Collections.Concurrent;

@@ -3,13 +3,18 @@
 // session: OpenAndActivateDocument makes a document active, PostCommand keeps the posted command,
 // Selection.PickObject hands out the references queued in Selection.Picks and cancels once they
 // run out, and UIControlledApplication.RaiseIdling raises Idling; those members that Revit has not
-// are marked.
+// are marked, and the constructors of ExternalCommandData and UIControlledApplication and the
+// MainWindowHandle setter are not Revit API either.
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Events
 {
-    public sealed class IdlingEventArgs : EventArgs { }
+    public sealed class IdlingEventArgs : EventArgs
+    {
+        /// <summary>Here Idling is raised only by UIControlledApplication.RaiseIdling, so the request changes nothing.</summary>
+        public void SetRaiseWithoutDelay() { }
+    }
 }
 
 namespace Autodesk.Revit.UI.Selection

@@ -160,7 +160,8 @@ public sealed class RevitHostTests : IDisposable
         Brick(Open("House.rvt"));
         var read = host.ReadMaterials();
         Assert.False(read.IsCompleted);
-        host.Pump();
+        Assert.True(host.Pump());
         Assert.Single((await read).Materials);
+        Assert.False(host.Pump());
     }
 }
