@@ -160,28 +160,27 @@ internal sealed class ColorPickerService : IDisposable
             e.Handled = true;
             if (e.Data.GetData(typeof(string)) is string value && ScreenColor.TryParse(value, out ScreenColor color) && Allowed(premiumEnabled, Feature.PremiumColors)) Render(store.MoveFavorite(color, before));
         }
-        Button Swatch(ScreenColor color, int side) => new()
+        Button Swatch(ScreenColor color, int side)
         {
-            Width = side, Height = side, Padding = new Thickness(0), Margin = new Thickness(2), BorderThickness = new Thickness(0), ToolTip = color.Hex,
-            Content = new Border { Background = new SolidColorBrush(Color.FromRgb(color.Red, color.Green, color.Blue)), CornerRadius = new CornerRadius(4), Width = side - 4, Height = side - 4 }
-        };
+            var button = new Button
+            {
+                Width = side, Height = side, Padding = new Thickness(0), Margin = new Thickness(2), BorderThickness = new Thickness(0), ToolTip = color.Hex,
+                Content = new Border { Background = new SolidColorBrush(Color.FromRgb(color.Red, color.Green, color.Blue)), CornerRadius = new CornerRadius(4), Width = side - 4, Height = side - 4 }
+            };
+            button.Click += (_, _) => { if (Allowed(premiumEnabled, Feature.PremiumColors)) Apply(color); };
+            return button;
+        }
         void Render(ColorLibrary library)
         {
             rendering = true;
             size.SelectedItem = library.SwatchSize;
             rendering = false;
             recent.Children.Clear();
-            foreach (var color in library.Recent)
-            {
-                var button = Swatch(color, library.SwatchSize);
-                button.Click += (_, _) => { if (Allowed(premiumEnabled, Feature.PremiumColors)) Apply(color); };
-                recent.Children.Add(button);
-            }
+            foreach (var color in library.Recent) recent.Children.Add(Swatch(color, library.SwatchSize));
             favorites.Children.Clear();
             foreach (var color in library.Favorites)
             {
                 var button = Swatch(color, library.SwatchSize);
-                button.Click += (_, _) => { if (Allowed(premiumEnabled, Feature.PremiumColors)) Apply(color); };
                 // Dragging a favourite onto another moves it before that one; the store keeps it
                 // within its colour group.
                 Point start = default;
