@@ -1,8 +1,8 @@
 // Example: plays Revit's part for the TALNOZO add-in with the Revit stand-in (stubs/RevitAPI) and the
-// account-server stand-in (stubs/AccountServer, which always refuses a licence). It makes a project
-// with a few materials and fill patterns and a small family library, starts the add-in as Revit
-// would, shows the registered pane in a window, raises Idling on a timer and shuts the add-in down
-// when the window closes. Windows only (WPF).
+// account-server stand-in (stubs/AccountServer, which signs in an example account and always refuses
+// a licence). It makes a project with a few materials and fill patterns and a small family library,
+// starts the add-in as Revit would, shows the registered pane in a window, raises Idling on a timer
+// and shuts the add-in down when the window closes. Windows only (WPF).
 using System.IO;
 using System.Windows;
 using System.Windows.Interop;
@@ -22,7 +22,7 @@ static class Program
         var library = Path.Combine(root, "Library");
         Directory.CreateDirectory(library);
         Environment.SetEnvironmentVariable("TALNOZO_DATA_DIR", Path.Combine(root, "data"));
-        AccountUiComposition.AccountServer = () => new AccountServerStandIn();
+        AccountUiComposition.AccountServer = () => new AccountServerStandIn { ExampleAccount = "user@example.test" };
 
         var revit = new RevitApplication("2026");
         foreach (var (name, category, types) in new[] { ("Chair", "Furniture", new[] { "Small", "Large" }), ("Door", "Doors", new[] { "800 x 2100", "900 x 2100" }) })

@@ -1,6 +1,7 @@
 // Stand-in for the TALNOZO account server (the sign-in and licence service), which cannot run here.
 // It is an HttpMessageHandler that HttpNativeTransport takes in place of the network, so nothing
-// leaves this machine. It runs the pairing flow (start, exchange, cancel) in memory, serves session
+// leaves this machine. It runs the pairing flow (start, exchange, cancel) in memory, approving a flow
+// when Approve is called or, where ExampleAccount is set, as soon as it starts; it serves session
 // and account for the sessions it issued, and accepts logout, releasing the slot. It ALWAYS refuses a
 // licence: activate answers 403 trial_expired and refresh 409 activation_required; it never signs a
 // lease.
@@ -37,6 +38,12 @@ public sealed class AccountServerStandIn(Func<long>? utcSeconds = null) : HttpMe
     public List<string> Calls { get; } = new();
     /// <summary>Device slots held: one per live session.</summary>
     public int SlotsInUse { get { lock (sync) return sessions.Count; } }
+
+    /// <summary>
+    /// The account that a program playing Revit's part signs in as: when set, each flow started is
+    /// approved for it at once, as its user would on the connect page. The tests leave it unset and call Approve.
+    /// </summary>
+    public string? ExampleAccount { get; set; }
 
     /// <summary>
     /// What the user does on the connect page: signs in as email and approves the flow named by its
@@ -89,6 +96,7 @@ public sealed class AccountServerStandIn(Func<long>? utcSeconds = null) : HttpMe
                     BrowserUri = NativeWire.ConnectUri + "#talnozo-handoff=" + NativeSecrets.Base64Url(RandomNumberGenerator.GetBytes(32))
                 };
                 flows.Add(flow);
+                if (ExampleAccount is not null) Approve(flow.UserCode, ExampleAccount);
                 return route == "pair/start"
                     ? Json(201, new { flow_id = flow.Id, session_id = flow.SessionId, user_code = flow.UserCode, verification_uri = NativeWire.ConnectUri, expires_at = flow.ExpiresAt, expires_in = 600, interval = 5 })
                     : Json(201, new { flow_id = flow.Id, session_id = flow.SessionId, verification_uri = NativeWire.ConnectUri, verification_uri_complete = flow.BrowserUri, expires_at = flow.ExpiresAt, expires_in = 600, interval = 5 });
