@@ -34,8 +34,10 @@ public static class MaterialPreview
             {
                 dc.DrawRectangle(Brushes.Transparent,null,new Rect(0,0,180,180));
                 var color=(Color)ColorConverter.ConvertFromString(material.Color);
+                dc.PushOpacity(1-material.Transparency/100.0);
                 Face(dc,material,color,new Matrix(.65/1.2,.2/1.2,0,.875,22,27));
                 Face(dc,material,color,new Matrix(.7/1.2,-.2/1.2,0,.875,87,47));
+                dc.Pop();
             }
             group.Freeze(); var img=new DrawingImage(group); img.Freeze(); return img;
         }

@@ -1177,7 +1177,7 @@ public sealed class BrowserViewModel : Observable, IDisposable
         ThemeChanged?.Invoke(Dark);
         foreach (var property in new[] { nameof(Dark), nameof(Language), nameof(LanguageName), nameof(InterfaceScale), nameof(ZoomLabel),
             nameof(Motion), nameof(AutoPreview), nameof(TransparentPreviews), nameof(IncludeBackups), nameof(ColorPickerEnabled),
-            nameof(PreferredWidth), nameof(Mode), nameof(MaterialEditorMode) }) Changed(property);
+            nameof(PreferredWidth), nameof(CardSizeStep), nameof(Mode), nameof(MaterialEditorMode) }) Changed(property);
         // Settings may come from the imported catalog, so theme, language and layout are
         // re-applied before the views are refreshed.
         MotionChanged(); LayoutChanged(); UpdateFacets(); AnnounceSection(); Refresh(); RebuildCollections(); RebuildWatchers();
