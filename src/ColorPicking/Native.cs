@@ -49,6 +49,8 @@ internal static class Native
     internal static extern bool IsChild(nint parent, nint window);
     [DllImport("user32.dll")]
     internal static extern uint GetWindowThreadProcessId(nint window, out uint process);
+    [DllImport("user32.dll", EntryPoint = "keybd_event")]
+    internal static extern void KeyboardEvent(byte key, byte scan, uint flags, nint extra);
     [DllImport("user32.dll")]
     internal static extern int GetDlgCtrlID(nint window);
     [DllImport("user32.dll")]

@@ -109,6 +109,7 @@ namespace Talnozo.Revit {
             } finally { document.Close(false); }
         }
         private int SavedYear(string path) {
+            if(!File.Exists(path))throw Error("MissingFamily");
             var year=int.TryParse(BasicFileInfo.Extract(path).Format,out var saved)?saved:0;
             if(year>Year)throw Error("NewerFamily",year,Year);
             return year;
@@ -128,14 +129,22 @@ namespace Talnozo.Revit {
         });
         public Task OpenMaterialEditor()=>Run(application=> { application.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.Materials));return true; });
         /// <summary>
-        /// Revit's API opens the Material Browser but cannot select a material in it, so the user is
-        /// left to find it: the result is the manual code.
+        /// Searches and selects a material by name in Revit's Material Browser (the add-in hands in
+        /// MaterialBrowserSearch.Select); without it the user searches by hand.
         /// </summary>
-        public Task<NativeMaterialResult> OpenSelectedMaterial(string key)=>Run(application=> {
-            var material=Find(Active(application),key);
-            application.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.Materials));
-            return new NativeMaterialResult("Manual",material.Name);
-        });
+        public Func<string,NativeMaterialResult>? MaterialBrowser { get; set; }
+        /// <summary>
+        /// Revit's API opens the Material Browser but cannot select a material in it. Revit opens it
+        /// once the call that posts the command returns, so the search runs after that, off Revit's UI thread.
+        /// </summary>
+        public async Task<NativeMaterialResult> OpenSelectedMaterial(string key) {
+            var name=await Run(application=> {
+                var material=Find(Active(application),key);
+                application.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.Materials));
+                return material.Name;
+            }).ConfigureAwait(false);
+            return MaterialBrowser is { } search?await Task.Run(()=>search(name)):new NativeMaterialResult("Manual",name);
+        }
         public Task<MaterialEditState> ReadMaterial(string key)=>Run(application=>State(Active(application),key));
         public Task<MaterialEditState> SaveMaterial(MaterialEditRequest request)=>Run(application=> {
             var document=Active(application);var key=request.Original.Key;

@@ -33,7 +33,7 @@ namespace Talnozo.Revit {
                     System.IO.Path.Combine(catalog.Root,"talnozo.log"));
                 startup.Record(AccountStartupStage.StartupEntered);
                 var features=new FeatureGateService(AccountUiComposition.EnforcementEnabled);
-                Host=new RevitHost(catalog,features);
+                Host=new RevitHost(catalog,features){MaterialBrowser=MaterialBrowserSearch.Select};
                 Browser=new BrowserViewModel(catalog,Host,features);
                 // The account controller must be attached before the color picker is built, since
                 // the picker's gates read the same feature service.

@@ -40,6 +40,8 @@ public sealed class RevitHostTests : IDisposable
         var file = new Document(revit, Path.Combine(temp, "Chair.rfa"), true, year);
         file.OwnerFamily.FamilyCategory = new Category("Furniture");
         file.FamilyManager.NewType("Small"); file.FamilyManager.NewType("Large");
+        // The stand-in keeps the family's content; the file only has to exist.
+        File.WriteAllBytes(file.PathName, []);
         return new Family { Path = file.PathName, Name = "Chair" };
     }
     Document Open(string name, bool family = false)
@@ -92,6 +94,8 @@ public sealed class RevitHostTests : IDisposable
         Open("Office.rvt");
         Assert.Equal(Strings.Get("ro", "MissingType"), Failure(host.Place(chair, "Huge")));
         Assert.Equal(string.Format(Strings.Get("ro", "NewerFamily"), 2027, 2026), Failure(host.Place(Chair(2027), "")));
+        File.Delete(chair.Path);
+        Assert.Equal(Strings.Get("ro", "MissingFamily"), Failure(host.Place(chair, "Large")));
     }
 
     [Fact]
@@ -152,6 +156,17 @@ public sealed class RevitHostTests : IDisposable
         ui.ActiveUIDocument.Selection.Picks.Enqueue(faces[1].Reference);
         Assert.Equal(1, Pumped(host.PaintFaces(brick.UniqueId, true)));
         Assert.Equal([true, false, true], faces.Select(face => project.IsPainted(wall.Id, face)));
+    }
+
+    [Fact]
+    public void OpensTheMaterialBrowserThenSearchesItOffThePump()
+    {
+        var brick = Brick(Open("House.rvt"));
+        Assert.Equal(new NativeMaterialResult("Manual", "Brick"), Pumped(host.OpenSelectedMaterial(brick.UniqueId)));
+        Assert.Equal("ID_MATERIALS", ui.PostedCommand.Name);
+        var thread = Environment.CurrentManagedThreadId;
+        host.MaterialBrowser = name => new(Environment.CurrentManagedThreadId == thread ? "Manual" : "Selected", name);
+        Assert.Equal(new NativeMaterialResult("Selected", "Brick"), Pumped(host.OpenSelectedMaterial(brick.UniqueId)));
     }
 
     [Fact]
