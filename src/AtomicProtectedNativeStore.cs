@@ -1,4 +1,5 @@
 using Talnozo.Compatibility;
+using System.Collections.Immutable;
 using System.Security.Cryptography;namespace Talnozo.Licensing.Native;
 /// <summary>
 /// One diagnostic record per store read, write or temporary-file removal. Sequence orders the
@@ -41,7 +42,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
  }
  NativeStoreObservation BeginObservation(NativeStoreStage stage)=>new()
  {
-  StoreInstance=storeInstance,ControllerInstance=controllerInstance,ProcessId=RuntimeCompat.ProcessId,Sequence=++observationSequence,
+  StoreInstance=storeInstance,ControllerInstance=controllerInstance,ProcessId=RuntimeCompat.ProcessId,Sequence=Interlocked.Increment(ref observationSequence),
   StartedUtc=DateTime.UtcNow,Stage=stage,Result=NativeStoreResult.Failed
  };
  /// <summary>
@@ -51,7 +52,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
  {
   observation=observation with{CompletedUtc=DateTime.UtcNow,Result=observation.Result==NativeStoreResult.Failed&&cancellation.IsCancellationRequested?NativeStoreResult.Cancelled:observation.Result};
   // Only reads update the historical-read entry of the local diagnostic.
-  Volatile.Write(ref latestObservation,observation);if(observation.Stage==NativeStoreStage.Read)localDiagnostic=LocalDiagnostic with{HistoricalRead=observation};
+  Volatile.Write(ref latestObservation,observation);if(observation.Stage==NativeStoreStage.Read)ImmutableInterlocked.Update(ref localDiagnostic,d=>d with{HistoricalRead=observation});
   // Observer exceptions are swallowed so a faulty listener cannot change the outcome of a store
   // operation.
   try{observations?.Invoke(observation);}catch{}
@@ -60,7 +61,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
  {
   // The lock file is opened with FileShare.None, so a second holder gets an IOException and null
   // is returned. Disposing the result releases the lock.
-  Directory.CreateDirectory(root);try{return new FileStream(Path.Combine(root,"native-operation.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){localDiagnostic=LocalDiagnostic with{Check=NativeLocalCheck.OperationBusy,Category=NativeDiagnostic.LocalState};return null;}
+  Directory.CreateDirectory(root);try{return new FileStream(Path.Combine(root,"native-operation.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);}catch(IOException){ImmutableInterlocked.Update(ref localDiagnostic,d=>d with{Check=NativeLocalCheck.OperationBusy,Category=NativeDiagnostic.LocalState});return null;}
  }
  public async Task<NativeStoredState>LoadAsync(CancellationToken cancellation)
  {
@@ -121,10 +122,11 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
      {
       using(var file=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,RuntimeCompat.AsyncFileOptions))
       {
-       await file.WriteAsync(protectedData,cancellation).ConfigureAwait(false);await file.FlushAsync(cancellation).ConfigureAwait(false);
+       await file.WriteAsync(protectedData,cancellation).ConfigureAwait(false);observation=observation with{ProtectedLength=protectedData.LongLength};await file.FlushAsync(cancellation).ConfigureAwait(false);
        observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow};
       }
-     }catch(Exception){observation=observation with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=observation.ProtectedLength is null?NativeStoreResult.TemporaryWriteFailure:NativeStoreResult.TemporaryFlushFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation){};}
+     }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeSucceeded=true;throw;}
+     catch(Exception){observation=observation with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=observation.ProtectedLength is null?NativeStoreResult.TemporaryWriteFailure:NativeStoreResult.TemporaryFlushFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation){};}
      try
      {
       // In create mode the move does not overwrite, so an existing state file makes creation fail
@@ -145,9 +147,9 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
       try
       {
        File.Delete(temp);removal=removal with{FilePresent=false,Result=NativeStoreResult.Completed};removalComplete=true;
-       // After a leftover temporary file is removed while a state file exists, the write is
-       // reported as CleanupFailure.
-       if(File.Exists(path))
+       // After a leftover temporary file is removed while a state file exists, a write whose
+       // outcome is not yet classified is reported as CleanupFailure.
+       if(File.Exists(path)&&!writeSucceeded)
        {
         observation=observation with{Result=NativeStoreResult.CleanupFailure};writeSucceeded=true;
         throw new NativeStoreObservationException(observation);

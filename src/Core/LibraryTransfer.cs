@@ -214,7 +214,7 @@ public static class LibraryTransfer
             var archiveSource = bundle.Catalog.Sources.FirstOrDefault(s => incoming.SourceIds.Contains(s.Id) && s.IsFolder && Directory.Exists(s.Path) && IsWithin(incoming.Path, s.Path));
             // Source folder preference: the staging folder for extracted files, then the relink
             // root, then the original folder source still present on disk.
-            var folder = bundle.IncludesFamilies && !incoming.Missing ? Path.GetDirectoryName(incoming.Path) : bundle.RelinkRoot != null && IsWithin(incoming.Path, bundle.RelinkRoot) ? bundle.RelinkRoot : archiveSource?.Path;
+            var folder = bundle.IncludesFamilies && bundle.Files.ContainsKey(sourceFamily.Id) ? Path.GetDirectoryName(incoming.Path) : bundle.RelinkRoot != null && IsWithin(incoming.Path, bundle.RelinkRoot) ? bundle.RelinkRoot : archiveSource?.Path;
             var sourcePath = folder ?? incoming.Path;
             var source = target.Sources.FirstOrDefault(s => s.IsFolder == (folder != null) && Indexer.PathKey(s.Path) == Indexer.PathKey(sourcePath));
             if (source == null) { source = new Source { Path = sourcePath, IsFolder = folder != null, Enabled = !incoming.Missing && (archiveSource?.Enabled ?? true), Recursive = archiveSource?.Recursive ?? true }; target.Sources.Add(source); }

@@ -71,11 +71,12 @@ namespace Talnozo.Revit {
                 application.Idling+=OnIdling;application.ControlledApplication.DocumentChanged+=OnDocumentChanged;
                 return Result.Succeeded;
             } catch(Exception e) {
-                // On any failure everything built so far is disposed in reverse, and logging
-                // errors are swallowed so the dialog is still shown.
+                // On any failure everything built so far is disposed in reverse and the statics
+                // cleared, so a ribbon button already made sees null instead of disposed objects;
+                // logging errors are swallowed so the dialog is still shown.
                 startup?.Record(AccountStartupStage.StartupFailed);
                 try{new CatalogStore().Log(e);}catch{ }
-                colorPicker?.Dispose();Host?.Dispose();Browser?.Dispose();
+                colorPicker?.Dispose();Host?.Dispose();Browser?.Dispose();colorPicker=null;Browser=null;Host=null;
                 TaskDialog.Show("TALNOZO","TALNOZO could not start.\n\n"+e.Message);return Result.Failed;
             }
         }

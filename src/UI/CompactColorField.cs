@@ -52,8 +52,8 @@ public sealed class CompactColorField : Grid
         Children.Add(button);
         button.Click += (_, _) => Open(button);
         // Sync runs before Changed, so subscribers see the chip and HSV state already updated for
-        // the new text.
-        Input.TextChanged += (_, _) => { Sync(); Changed?.Invoke(); };
+        // the new text. An edit also brings back the hint that a failed screen pick replaced.
+        Input.TextChanged += (_, _) => { Input.ToolTip = model.Text["ColorValueHint"]; Sync(); Changed?.Invoke(); };
         Sync();
         Input.PreviewKeyDown += (_, e) =>
         {
@@ -179,9 +179,16 @@ public sealed class CompactColorField : Grid
         spectrum.MouseLeftButtonUp += (_, _) => spectrum.ReleaseMouseCapture();
         grid.Children.Add(spectrum);
         hueSlider = new() { Minimum = 0, Maximum = 359.99, Value = hue, Margin = new(0, 6, 0, 0), ToolTip = model.Text["Hue"] };
-        // hue is stored before Choose runs, so the value is kept even when Choose's licence check
-        // fails and leaves the text unchanged.
-        hueSlider.ValueChanged += (_, _) => { if (!syncing) { hue = hueSlider.Value; Choose(Hsv(hue, saturation, brightness)); } };
+        // hue is stored before the licence check, so the value is kept even when the check fails
+        // and leaves the text unchanged. As in SetFromPointer, the text is written while syncing,
+        // so Sync does not re-derive the hue from rounded bytes and snap the slider mid-drag.
+        hueSlider.ValueChanged += (_, _) =>
+        {
+            if (syncing) return;
+            hue = hueSlider.Value;
+            if (!model.RequireFeature(Feature.PremiumColors)) return;
+            syncing = true; Input.Text = Hsv(hue, saturation, brightness).Rgb; syncing = false; Draw();
+        };
         var hueBrush = new LinearGradientBrush { StartPoint = new(0, .5), EndPoint = new(1, .5) };
         // Seven stops at 0..360 in 60° steps; the last stop uses 0 instead of 360 so Hsv receives
         // a hue below 360, which still falls in its red sector.

@@ -74,15 +74,27 @@ public sealed class EditorWindow : Window {
         var list = new ListBox { ItemsSource = all, DisplayMemberPath = nameof(Family.DisplayName),
             SelectionMode = SelectionMode.Multiple, Height = 230, Margin = new Thickness(0, 9, 0, 0) };
         w.body.Children.Add(list);
-        // Replacing ItemsSource on each keystroke resets the ListBox selection, so families picked
-        // before a search change are dropped from the batch.
-        search.TextChanged += (_, _) => list.ItemsSource = all.Where(f =>
-            Search.Matches(f, search.Text, null)).ToList();
+        // Replacing ItemsSource on each keystroke resets the ListBox selection, so the picks are
+        // kept apart and selected again in the filtered list; families picked before a search
+        // change stay in the batch.
+        var picked = new HashSet<Family>(); var refilling = false;
+        list.SelectionChanged += (_, e) => {
+            if (refilling) return;
+            foreach (Family f in e.RemovedItems) picked.Remove(f);
+            foreach (Family f in e.AddedItems) picked.Add(f);
+        };
+        search.TextChanged += (_, _) => {
+            refilling = true;
+            list.ItemsSource = all.Where(f => Search.Matches(f, search.Text, null)).ToList();
+            list.UnselectAll();
+            foreach (var f in list.Items.Cast<Family>().Where(picked.Contains)) list.SelectedItems.Add(f);
+            refilling = false;
+        };
         var category = w.Field(model.Text["Category"], "");
         var rooms = w.Field(model.Text["Rooms"], "");
         var tags = w.Field(model.Text["Tags"], "");
         w.Finish(() => {
-            var selected = list.SelectedItems.Cast<Family>().ToList();
+            var selected = all.Where(picked.Contains).ToList();
             // Returning false keeps the window open so the user can pick at least one family.
             if (selected.Count == 0) { MessageBox.Show(w, model.Text["SelectFamily"], "talnozo"); return false; }
             model.BatchTag(selected.Select(f => new FamilyViewModel(f, model)), category.Text, rooms.Text, tags.Text);

@@ -14,7 +14,7 @@ public static class MaterialPreview
             // Parse or geometry failures fall back to a shaded sphere; a bad base colour there
             // still throws.
             try { return CreateWall(material); }
-            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or OverflowException)
+            catch (Exception ex) when (ex is ArgumentException or InvalidOperationException or OverflowException or FormatException)
             {
                 Color baseColor=(Color)ColorConverter.ConvertFromString(material.Color);
                 var group=new DrawingGroup();

@@ -659,8 +659,10 @@ public sealed class BrowserViewModel : Observable, IDisposable
                 // A watcher error, such as a buffer overflow, can lose events, so it is logged and
                 // followed by a full rescan.
                 watcher.Error += (_, e) => { Store.Log(e.GetException()); ScheduleRescan(); };
-                watcher.EnableRaisingEvents = true;
+                // Listed before enabling, so a watcher that fails to enable is still disposed at
+                // the next rebuild.
                 watchers.Add(watcher);
+                watcher.EnableRaisingEvents = true;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException) { Error(ex); }
         }

@@ -217,6 +217,29 @@ public class AccountTests
         Assert.Equal(LicenseState.Unavailable, gate.State);
     }
 
+    [Fact]
+    public async Task ProtectedStoreKeepsTheStateAndACancelledSaveLeavesItAsItWas()
+    {
+        // The store takes a Windows absolute root; here a UNC-style one lands in the test's folder.
+        var unc = @"\\talnozo-store-" + Guid.NewGuid().ToString("N");
+        var root = Path.GetFullPath(unc);
+        using var cancel = new CancellationTokenSource();
+        var protector = new CancellingProtector(cancel);
+        var store = new AtomicProtectedNativeStore(unc, protector);
+        try
+        {
+            await store.CreateAsync(new NativeStoredState { InstallationId = Installation, LastSeenUtc = Now }, CancellationToken.None);
+            // Cancellation requested during the temporary write reaches the caller as cancellation.
+            protector.CancelNext = true;
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+                store.SaveAsync(new NativeStoredState { InstallationId = Installation, LastSeenUtc = Now + 60 }, cancel.Token));
+            Assert.Equal(NativeStoreResult.Cancelled, store.LatestObservation!.Result);
+            Assert.Equal(Now, (await store.LoadAsync(CancellationToken.None))!.LastSeenUtc);
+            Assert.Single(Directory.GetFiles(root, "native-session*"));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
     private sealed class Clock : INativeClock { public long Now { get; set; } = AccountTests.Now; }
 
     /// <summary>Waits by moving the clock on, then lets the test act, as the user would meanwhile.</summary>
@@ -241,6 +264,14 @@ public class AccountTests
         public Task<NativeStoredState?> LoadAsync(CancellationToken cancellation) => Task.FromResult(bytes is null ? null : NativeStateCodec.Decode(bytes));
         public Task CreateAsync(NativeStoredState state, CancellationToken cancellation) => bytes is null ? SaveAsync(state, cancellation) : throw new IOException();
         public Task SaveAsync(NativeStoredState state, CancellationToken cancellation) { bytes = NativeStateCodec.Encode(state); return Task.CompletedTask; }
+    }
+
+    /// <summary>Leaves the bytes as they are; asked to, it cancels the write that follows.</summary>
+    private sealed class CancellingProtector(CancellationTokenSource cancel) : INativeByteProtector
+    {
+        public bool CancelNext;
+        public byte[] Protect(byte[] value) { if (CancelNext) cancel.Cancel(); return value.ToArray(); }
+        public byte[] Unprotect(byte[] value) => value.ToArray();
     }
 
     private sealed class Browser : IAccountBrowser
