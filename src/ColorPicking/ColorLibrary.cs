@@ -7,7 +7,7 @@ namespace Talnozo.ColorPicking
     /// </summary>
     internal sealed record ColorLibrary
     {
-        public ColorLibrary(IReadOnlyList<ScreenColor> Recent, IReadOnlyList<ScreenColor> Favorites, bool AutoSortFavorites = true, int SwatchSize = 30)
+        public ColorLibrary(IReadOnlyList<ScreenColor> Recent, IReadOnlyList<ScreenColor> Favorites, bool AutoSortFavorites = true, int SwatchSize = ColorSwatchSizes.Default)
         {
             this.Recent = Recent;
             this.Favorites = Favorites;

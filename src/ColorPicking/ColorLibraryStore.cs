@@ -51,7 +51,7 @@ namespace Talnozo.ColorPicking
                 log(exception);
                 // These defaults match those of Data, so a broken file looks like an empty
                 // library.
-                return new([], [], true, 30);
+                return new([], [], true, ColorSwatchSizes.Default);
             }
         }
         internal ColorLibrary Remember(ScreenColor color) => Change(data =>
@@ -150,7 +150,7 @@ namespace Talnozo.ColorPicking
                 }
             });
         }
-        private sealed class Data { public int Schema { get; set; } = 1; public List<string> Recent { get; set; } = []; public List<string> Favorites { get; set; } = []; public bool AutoSortFavorites { get; set; } = true; public int SwatchSize { get; set; } = 30; }
+        private sealed class Data { public int Schema { get; set; } = 1; public List<string> Recent { get; set; } = []; public List<string> Favorites { get; set; } = []; public bool AutoSortFavorites { get; set; } = true; public int SwatchSize { get; set; } = ColorSwatchSizes.Default; }
     }
 
     internal static class PickerResources

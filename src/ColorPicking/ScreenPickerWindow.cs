@@ -57,7 +57,7 @@ internal sealed class ScreenPickerWindow : Window
         canvas.Children.Add(loupe);
         // Moves the window to the snapshot's screen bounds in physical pixels after the handle
         // exists, so WPF's device-independent units don't shift it; -1 keeps it topmost.
-        SourceInitialized += (_, _) => Native.SetWindowPos(Handle, -1, snapshot.Bounds.Left, snapshot.Bounds.Top, snapshot.Bounds.Width, snapshot.Bounds.Height, 0x0010);
+        SourceInitialized += (_, _) => Native.SetWindowPos(Handle, -1, snapshot.Bounds.Left, snapshot.Bounds.Top, snapshot.Bounds.Width, snapshot.Bounds.Height, Native.SWP_NOACTIVATE);
         Loaded += (_, _) => UpdateSample();
         MouseMove += (_, _) => UpdateSample();
         // Reads the cursor in screen coordinates rather than from the event, so the pick uses the

@@ -39,7 +39,7 @@ public sealed class BrowserViewModel : Observable, IDisposable
     private CancellationTokenSource scanCancellation = new();
     private CancellationTokenSource previewCancellation = new();
     private string section = "Library", query = "", category = "", room = "", tag = "", status = "";
-    private int visibleLimit = 48;
+    private int visibleLimit = FamilyBatchSize;
     /// <summary>
     /// Cards are added in batches of this size when the list grows at its end.
     /// </summary>

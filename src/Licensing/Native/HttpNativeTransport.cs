@@ -76,7 +76,7 @@ namespace Talnozo.Licensing.Native
                 // expected endpoint.
                 if ((status >= 300 && status < 400) || (response.RequestMessage?.RequestUri != null && response.RequestMessage.RequestUri != uri))
                     return new NativeReply { Status = status, ProtocolFailure = true };
-                if (response.Content.Headers.ContentLength > 4096 ||
+                if (response.Content.Headers.ContentLength > NativeWire.JsonLimit ||
                     !string.Equals(response.Content.Headers.ContentType?.MediaType, "application/json", StringComparison.OrdinalIgnoreCase))
                     return new NativeReply { Status = status, ProtocolFailure = true };
                 using var stream = await response.Content.ReadAsStreamAsync(bound.Token).ConfigureAwait(false);
@@ -89,7 +89,7 @@ namespace Talnozo.Licensing.Native
                     // The declared Content-Length is only checked when present, so the running
                     // total is checked again here. Example: three full 1024-byte reads plus one of
                     // 1025 would reach 4097 and be rejected.
-                    if (bytes.Length + count > 4096) return new NativeReply { Status = status, ProtocolFailure = true };
+                    if (bytes.Length + count > NativeWire.JsonLimit) return new NativeReply { Status = status, ProtocolFailure = true };
                     bytes.Write(buffer, 0, count);
                 }
                 string retryAfter = null;

@@ -855,7 +855,7 @@ public sealed class NativeClient
     {
         // The retry delay may be waited out until 30 days past the local deadline, matching the
         // session lifetime.
-        if (!await Throttle(pending.LocalDeadline + 2592000, cancellation).ConfigureAwait(false))
+        if (!await Throttle(pending.LocalDeadline + NativeWire.SessionSeconds, cancellation).ConfigureAwait(false))
             return new NativeResult(NativeOutcome.Unavailable, "retry_later");
         var response = await Send(new NativeRequest(NativeRoute.Session, [],
             NativeSecrets.Credential(pending.Receipt.SessionId, pending.Secret)),
