@@ -13,8 +13,8 @@ public static class LibraryTransfer
     public static string Hash(string path) { using var stream = File.OpenRead(path); return RuntimeCompat.Hex(RuntimeCompat.Sha256(stream)); }
     private static string SafeExtension(string path)
     {
-        var allowed = Path.GetExtension(path).ToLowerInvariant();
-        return allowed is ".png" or ".jpg" or ".jpeg" or ".bmp" ? Path.GetExtension(path).ToLowerInvariant() : ".png";
+        var extension = Path.GetExtension(path).ToLowerInvariant();
+        return extension is ".png" or ".jpg" or ".jpeg" or ".bmp" ? extension : ".png";
     }
     public static void Export(string path, Catalog snapshot, string root, bool full)
     {
@@ -127,8 +127,8 @@ public static class LibraryTransfer
                     // import and the catch block removes the staging folder.
                     var destination = UniqueFamilyPath(directory, family.Name); Extract(entryName, destination, 2L * 1024 * 1024 * 1024); if (!bundle.Hashes.TryGetValue(family.Id, out var expected) || !Hash(destination).Equals(expected, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Family checksum mismatch."); family.Path = destination;
                 }
-                else if (!File.Exists(sourcePath) && replacements != null && replacements.TryGetValue(Path.GetFileName(sourcePath), out var candidates) && bundle.Hashes.TryGetValue(family.Id, out var expected2))
-                    family.Path = candidates.FirstOrDefault(p => Hash(p).Equals(expected2, StringComparison.OrdinalIgnoreCase)) ?? sourcePath;
+                else if (!File.Exists(sourcePath) && replacements != null && replacements.TryGetValue(Path.GetFileName(sourcePath), out var candidates) && bundle.Hashes.TryGetValue(family.Id, out var expected))
+                    family.Path = candidates.FirstOrDefault(p => Hash(p).Equals(expected, StringComparison.OrdinalIgnoreCase)) ?? sourcePath;
                 // Preview and custom image paths from the exporting machine are cleared so none
                 // point outside this staging folder.
                 family.Missing = !File.Exists(family.Path); family.PreviewImage = ""; family.PreviewKey = ""; family.CustomImage = "";
@@ -175,7 +175,7 @@ public static class LibraryTransfer
             if (match == null && bundle.Hashes.TryGetValue(incoming.Id, out var hash)) foreach (var other in current.Families.Where(c => !c.Missing && File.Exists(c.Path))) { if (!hashes.TryGetValue(other.Path, out var otherHash)) hashes[other.Path] = otherHash = Hash(other.Path); if (otherHash.Equals(hash, StringComparison.OrdinalIgnoreCase)) { match = other; break; } }
             if (match != null) result.Add((incoming, match));
         }
-        return result!;
+        return result;
     }
     public static void Merge(Catalog target, LibraryBundle bundle, IReadOnlyList<(Family Incoming, Family? Existing)> conflicts, bool replace)
     {

@@ -10,7 +10,7 @@ using System.Windows.Threading;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
-using ColorPickingService=Talnozo.ColorPicking.ColorPickerService;
+using ColorPickerService=Talnozo.ColorPicking.ColorPickerService;
 
 namespace Talnozo.Revit {
     public sealed class Application : IExternalApplication {
@@ -18,7 +18,7 @@ namespace Talnozo.Revit {
         internal static RevitHost Host;
         internal static readonly DockablePaneId PaneId=new DockablePaneId(new Guid("27390b71-fda1-471c-8d81-f6945fa6b3c6"));
         private UIControlledApplication controlled;private Action updateRibbon;private bool languageChanged;
-        private ColorPickingService colorPicker;
+        private ColorPickerService colorPicker;
         private System.ComponentModel.PropertyChangedEventHandler browserChanged;
         public Result OnStartup(UIControlledApplication application) {
             Licensing.AccountStartupTrace startup=null;
@@ -40,7 +40,7 @@ namespace Talnozo.Revit {
                 Browser.ConfigureAccount(AccountUiComposition.Create(Dispatcher.CurrentDispatcher,
                     startup:startup));
                 startup.Record(AccountStartupStage.AccountConfigured);
-                colorPicker=new ColorPickingService((System.Action<Exception>)catalog.Log,
+                colorPicker=new ColorPickerService(catalog.Log,
                     dataRoot:catalog.Root,
                     premiumEnabled:()=>features.Allows(Licensing.Feature.PremiumColors),
                     eyedropperEnabled:()=>features.Allows(Licensing.Feature.Eyedropper),
@@ -66,7 +66,7 @@ namespace Talnozo.Revit {
                         colorPicker?.Update(Browser.ColorPickerEnabled,Browser.Language,Browser.Dark,Browser.Motion); };
                 Browser.PropertyChanged += browserChanged;
                 // The small icon reuses the large drawing instead of a separate image.
-                button.LargeImage=(ImageSource)Brand.Drawing(Color.FromRgb(0x7c,0x8a,0x96));
+                button.LargeImage=Brand.Drawing(Color.FromRgb(0x7c,0x8a,0x96));
                 button.Image=button.LargeImage;
                 application.Idling+=OnIdling;application.ControlledApplication.DocumentChanged+=OnDocumentChanged;
                 return Result.Succeeded;

@@ -51,7 +51,7 @@ namespace Talnozo.Security {
             Action<Exception> log = null,AccountStartupTrace startup=null) {
             // The logging callback is adapted to report every exception as handled; with no
             // callback, null is passed through.
-            startup??=CreateDiagnostics(log==null?(Func<Exception,bool>)null:
+            startup??=CreateDiagnostics(log==null?null:
                 (Func<Exception,bool>)(e=>{log(e);return true;}));return new AccountPanelController(
                 () => CreateBackend(startup),
                 new AccountDispatcher(dispatcher),new CleanAccountBrowser(),

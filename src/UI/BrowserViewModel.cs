@@ -516,7 +516,7 @@ public sealed class BrowserViewModel : Observable, IDisposable
     /// default string order, so blank categories, rooms or tags never become filter choices.
     /// </summary>
     private static void Fill(ObservableCollection<string> target, string first, IEnumerable<string> values)
-        => Sync(target, new List<string>([first]) { }.Concat(values.Where(v => !string.IsNullOrWhiteSpace(v)).Distinct().OrderBy(v => v)).ToList());
+        => Sync(target, new List<string>([first]).Concat(values.Where(v => !string.IsNullOrWhiteSpace(v)).Distinct().OrderBy(v => v)).ToList());
 
     /// <summary>
     /// Work runs on the UI thread at Background priority and is skipped if the model has been

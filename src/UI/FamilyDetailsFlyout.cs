@@ -198,11 +198,11 @@ namespace Talnozo.UI
             {
                 // Deferred to Background priority so focus can settle; IsActive is checked again
                 // because the window may have been reactivated meanwhile.
-                Dispatcher.BeginInvoke(new Action(() =>
+                Dispatcher.BeginInvoke(() =>
                 {
                     if (IsVisible && !IsActive && !working && !closing)
                         TrySaveAndClose();
-                }), DispatcherPriority.Background);
+                }, DispatcherPriority.Background);
             };
             Closing += (_, e) =>
             {
@@ -212,10 +212,10 @@ namespace Talnozo.UI
                     // Closing is cancelled unless the closing flag was set, and the save is
                     // deferred until after the event returns. If the save fails, the flyout stays
                     // open with the error shown.
-                    Dispatcher.BeginInvoke((Action)(() =>
+                    Dispatcher.BeginInvoke(() =>
                     {
                         TrySaveAndClose();
-                    }));
+                    });
                 }
             };
         }
@@ -254,7 +254,7 @@ namespace Talnozo.UI
                     actions.IsEnabled = true;
                     // Deactivated is ignored while working, so focus lost during an action is
                     // handled here after it finishes.
-                    Dispatcher.BeginInvoke(new Action(CloseIfInactive), DispatcherPriority.Background);
+                    Dispatcher.BeginInvoke(CloseIfInactive, DispatcherPriority.Background);
                 }
             };
         }

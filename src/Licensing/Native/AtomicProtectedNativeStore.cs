@@ -126,14 +126,14 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
        observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow};
       }
      }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeSucceeded=true;throw;}
-     catch(Exception){observation=observation with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=observation.ProtectedLength is null?NativeStoreResult.TemporaryWriteFailure:NativeStoreResult.TemporaryFlushFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation){};}
+     catch(Exception){observation=observation with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=observation.ProtectedLength is null?NativeStoreResult.TemporaryWriteFailure:NativeStoreResult.TemporaryFlushFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation);}
      try
      {
       // In create mode the move does not overwrite, so an existing state file makes creation fail
       // instead of being replaced.
       if(createOnly)File.Move(temp,path);else File.Move(temp,path,true);
       observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow,LastWriteUtc=File.GetLastWriteTimeUtc(path),Result=NativeStoreResult.Completed};writeSucceeded=true;
-     }catch{observation=observation with{FilePresent=File.Exists(temp)||File.Exists(path),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:File.Exists(path)?new FileInfo(path).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=NativeStoreResult.ReplaceFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation){};}
+     }catch{observation=observation with{FilePresent=File.Exists(temp)||File.Exists(path),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:File.Exists(path)?new FileInfo(path).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=NativeStoreResult.ReplaceFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation);}
     }
     finally
     {
@@ -158,7 +158,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
       catch(NativeStoreObservationException){throw;}
       catch(Exception)
       {
-       removal=removal with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,Result=NativeStoreResult.CleanupFailure};removalComplete=true;throw new NativeStoreObservationException(removal){};
+       removal=removal with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,Result=NativeStoreResult.CleanupFailure};removalComplete=true;throw new NativeStoreObservationException(removal);
       }finally{if(!removalComplete)removal=removal with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,Result=NativeStoreResult.CleanupFailure};FinishObservation(removal,CancellationToken.None);}
      }
     }
