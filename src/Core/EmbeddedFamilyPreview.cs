@@ -142,11 +142,11 @@ public static class EmbeddedFamilyPreview
         var littleEndian = bytes.ToArray();
         // Some files expose the same UTF-16 text from an odd byte offset,
         // so the text is also decoded starting one byte in.
-        var swappedSource = bytes.Length > 0 ? bytes[1..].ToArray() : littleEndian;
+        var shiftedSource = bytes.Length > 0 ? bytes[1..].ToArray() : littleEndian;
         var sources = new[]
         {
             System.Text.Encoding.Unicode.GetString(littleEndian),
-            System.Text.Encoding.Unicode.GetString(swappedSource),
+            System.Text.Encoding.Unicode.GetString(shiftedSource),
             System.Text.Encoding.UTF8.GetString(littleEndian)
         };
         // Sources are tried in order and the first match wins, so the aligned UTF-16 reading takes

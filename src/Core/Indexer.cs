@@ -100,7 +100,7 @@ public static class Indexer
                 var newId = Id(item.Path);
                 // If the path-derived id collides with an existing family, a random id is used
                 // instead.
-                if (catalog.Families.Any(existing => existing.Id == newId)) newId = Guid.NewGuid().ToString("N");
+                if (catalog.Families.Any(other => other.Id == newId)) newId = Guid.NewGuid().ToString("N");
                 family = new Family
                 {
                     Id = newId,

@@ -77,7 +77,7 @@ lock(sync){view=view with{Attached=false,ConfirmDisconnect=false};
 cancellation=operation=="connect"?active:null;}
 try{cancellation?.Cancel();}catch(ObjectDisposedException){}
 Notify();}
-public Task Connect()=>CanConnect?Run("connect",rw):Task.CompletedTask;
+public Task Connect()=>CanConnect?Run("connect",ConnectCore):Task.CompletedTask;
 async Task<bool>ConfirmRuntimeIdentity(AccountLocalSnapshot snapshot,CancellationToken ct){
    Task<bool>confirmation=null;
    await dispatcher.Invoke(()=>{
@@ -130,7 +130,7 @@ public Task KeepConnected(){lock(sync)view=view with {ConfirmDisconnect=false};r
 public Task ConfirmDisconnect()=>CanDisconnect&&View.ConfirmDisconnect
 ?Run("logout",async ct=>{var result=await backend.Disconnect(ct).ConfigureAwait(false);
 await Present(result.Snapshot,result.Result).ConfigureAwait(false);}):Task.CompletedTask;
-async Task rw(CancellationToken ct){
+async Task ConnectCore(CancellationToken ct){
 var started=await backend.BeginConnect(ct).ConfigureAwait(false);
 if(started.Result.Outcome!=NativeOutcome.Pending){
    await Present(started.Snapshot,started.Result).ConfigureAwait(false);

@@ -62,8 +62,8 @@ namespace Talnozo.UI
                 {
                     // Attribute 33 is passed the value 2 only for opaque surfaces. Missing DWM
                     // exports are ignored.
-                    int dark = 2;
-                    try { DwmSetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(this).Handle, 33, ref dark, 4); }
+                    int cornerPreference = 2;
+                    try { DwmSetWindowAttribute(new System.Windows.Interop.WindowInteropHelper(this).Handle, 33, ref cornerPreference, 4); }
                     catch (DllNotFoundException) { }
                     catch (EntryPointNotFoundException) { }
                 }

@@ -34,11 +34,11 @@ public sealed class CollectionPicker : Border
         var list = new StackPanel();
         // Keyed by collection id, so a checkbox is never added twice for the same collection and
         // Save reads ticks straight from the boxes.
-        var selected = new Dictionary<string, CheckBox>();
+        var checkBoxes = new Dictionary<string, CheckBox>();
         CheckBox Add(Core.Collection c)
         {
             var check = new CheckBox { Content = c.Name };
-            selected[c.Id] = check;
+            checkBoxes[c.Id] = check;
             list.Children.Add(check);
             return check;
         }
@@ -69,8 +69,8 @@ public sealed class CollectionPicker : Border
             {
                 // The matched collection may already have a row from the initial list; only new
                 // ids get a checkbox, then it is ticked either way.
-                if (!selected.ContainsKey(created.Id)) Add(created);
-                selected[created.Id].IsChecked = true;
+                if (!checkBoxes.ContainsKey(created.Id)) Add(created);
+                checkBoxes[created.Id].IsChecked = true;
             }
             name.Clear();
         };
@@ -82,7 +82,7 @@ public sealed class CollectionPicker : Border
         var save = new Button { Content = model.Text["AddToCollection"], Margin = new Thickness(8, 0, 0, 0), Style = (Style)Brand.Controls["Primary"] };
         save.Click += (_, _) =>
         {
-            var ids = selected.Where(kv => kv.Value.IsChecked == true).Select(kv => kv.Key).ToList();
+            var ids = checkBoxes.Where(kv => kv.Value.IsChecked == true).Select(kv => kv.Key).ToList();
             // With nothing ticked, Save does nothing and the card stays open.
             if (ids.Count == 0) return;
             model.AssignCollections(families, ids);

@@ -165,7 +165,7 @@ public sealed class CompactColorField : Grid
         // Captured before anything in the palette can change the text, so Escape can put back the
         // value the palette was opened with.
         var before = Input.Text;
-        var grid = new StackPanel { Width = 240 };
+        var palette = new StackPanel { Width = 240 };
         spectrum = new() { Width = 240, Height = 112, ClipToBounds = true };
         spectrum.Children.Add(new Rectangle
         {
@@ -177,7 +177,7 @@ public sealed class CompactColorField : Grid
         spectrum.MouseLeftButtonDown += (_, e) => { spectrum.CaptureMouse(); SetFromPointer(e); e.Handled = true; };
         spectrum.MouseMove += (_, e) => { if (spectrum.IsMouseCaptured) SetFromPointer(e); };
         spectrum.MouseLeftButtonUp += (_, _) => spectrum.ReleaseMouseCapture();
-        grid.Children.Add(spectrum);
+        palette.Children.Add(spectrum);
         hueSlider = new() { Minimum = 0, Maximum = 359.99, Value = hue, Margin = new(0, 6, 0, 0), ToolTip = model.Text["Hue"] };
         // hue is stored before the licence check, so the value is kept even when the check fails
         // and leaves the text unchanged. As in SetFromPointer, the text is written while syncing,
@@ -196,13 +196,13 @@ public sealed class CompactColorField : Grid
         var hueStack = new Grid();
         hueStack.Children.Add(new Border { Height = 7, CornerRadius = new(3), Background = hueBrush, Margin = new(7, 6, 7, 0) });
         hueStack.Children.Add(hueSlider);
-        grid.Children.Add(hueStack);
+        palette.Children.Add(hueStack);
         var bar = new DockPanel { Margin = new(0, 4, 0, 4) };
         var pick = AnchoredEditor.IconButton("Eyedropper", model.Text["PickColor"]);
         favorite = AnchoredEditor.IconButton("Heart", model.Text["SaveColor"]);
         var ok = AnchoredEditor.IconButton("Check", model.Text["ApplyColor"]);
         DockPanel.SetDock(ok, Dock.Right); bar.Children.Add(ok); bar.Children.Add(pick); bar.Children.Add(favorite);
-        grid.Children.Add(bar);
+        palette.Children.Add(bar);
         ok.Click += (_, _) => ClosePalette();
         pick.Click += async (_, _) => await Pick();
         favorite.Click += (_, _) =>
@@ -224,11 +224,11 @@ public sealed class CompactColorField : Grid
             recentScroll.ScrollToHorizontalOffset(recentScroll.HorizontalOffset - Math.Sign(e.Delta) * 48);
             e.Handled = true;
         };
-        grid.Children.Add(recentScroll);
+        palette.Children.Add(recentScroll);
         var separator = new Border { Height = 1, Margin = new(2, 4, 2, 4) };
         separator.SetResourceReference(Border.BackgroundProperty, "Border");
-        grid.Children.Add(separator);
-        grid.Children.Add(new ScrollViewer
+        palette.Children.Add(separator);
+        palette.Children.Add(new ScrollViewer
         {
             Content = saved, MaxHeight = 120,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
@@ -237,7 +237,7 @@ public sealed class CompactColorField : Grid
         });
         var paletteSurface = new Border
         {
-            CornerRadius = new(14), BorderThickness = new(1), Padding = new(12), Child = grid
+            CornerRadius = new(14), BorderThickness = new(1), Padding = new(12), Child = palette
         };
         paletteSurface.SetResourceReference(Border.BackgroundProperty, "Surface");
         paletteSurface.SetResourceReference(Border.BorderBrushProperty, "Border");

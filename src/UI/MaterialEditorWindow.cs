@@ -38,10 +38,10 @@ public sealed class MaterialEditorWindow : AnchoredEditor
   var icon=new NavigationIcon{Kind="Materials",Width=20,Height=20,Margin=new(0,0,9,0)};icon.SetResourceReference(Control.ForegroundProperty,"IconMuted");top.Children.Add(icon);
   top.Children.Add(new TextBlock{Text=original.Name,FontWeight=FontWeights.Medium,FontSize=17,TextTrimming=TextTrimming.CharacterEllipsis,VerticalAlignment=VerticalAlignment.Center});
   body.Children.Add(top);
-  var preview=new Grid{Margin=new(0,0,0,8)};preview.ColumnDefinitions.Add(new(){Width=new(82)});preview.ColumnDefinitions.Add(new());
-  this.preview=new Image{Source=MaterialPreview.Create(original.Preview),Width=72,Height=92,Margin=new(0,0,10,0)};preview.Children.Add(this.preview);
-  var fields=new StackPanel();Grid.SetColumn(fields,1);preview.Children.Add(fields);name=Field(fields,"Name",original.Name);category=Field(fields,"Category",original.Category);
-  Grid.SetRow(preview,1);body.Children.Add(preview);
+  var previewRow=new Grid{Margin=new(0,0,0,8)};previewRow.ColumnDefinitions.Add(new(){Width=new(82)});previewRow.ColumnDefinitions.Add(new());
+  this.preview=new Image{Source=MaterialPreview.Create(original.Preview),Width=72,Height=92,Margin=new(0,0,10,0)};previewRow.Children.Add(this.preview);
+  var fields=new StackPanel();Grid.SetColumn(fields,1);previewRow.Children.Add(fields);name=Field(fields,"Name",original.Name);category=Field(fields,"Category",original.Category);
+  Grid.SetRow(previewRow,1);body.Children.Add(previewRow);
   var toggle=new StackPanel{Orientation=Orientation.Horizontal,Margin=new(0,0,0,9)};
   var graphicsButton=new Button{Content=model.Text["Graphics"],Padding=new(10,6,10,6),Margin=new(0,0,6,0),Style=(Style)FindResource("Primary")};
   var identityButton=new Button{Content=model.Text["Identity"],Padding=new(10,6,10,6)};
@@ -107,10 +107,10 @@ public sealed class MaterialEditorWindow : AnchoredEditor
  /// </summary>
  void QueuePreview(){previewTimer.Stop();previewTimer.Start();}
  MaterialEditRequest? Draft()
- {if(string.IsNullOrWhiteSpace(name.Text)||!int.TryParse(transparency.Text,out var transparent)||transparent<0||transparent>100||!int.TryParse(shininess.Text,out var shine)||shine<0||shine>128||!int.TryParse(smoothness.Text,out var smooth)||smooth<0||smooth>100||!ScreenColor.TryParseValue(color.Input.Text,out var body)||!ScreenColor.TryParseValue(foregroundColor.Input.Text,out var foregroundHex)||!ScreenColor.TryParseValue(backgroundColor.Input.Text,out var backgroundHex)||foreground.SelectedItem is not ComboBoxItem{Tag:long foregroundId}||background.SelectedItem is not ComboBoxItem{Tag:long backgroundId})return null;
+ {if(string.IsNullOrWhiteSpace(name.Text)||!int.TryParse(transparency.Text,out var transparent)||transparent<0||transparent>100||!int.TryParse(shininess.Text,out var shine)||shine<0||shine>128||!int.TryParse(smoothness.Text,out var smooth)||smooth<0||smooth>100||!ScreenColor.TryParseValue(color.Input.Text,out var materialColor)||!ScreenColor.TryParseValue(foregroundColor.Input.Text,out var foregroundHex)||!ScreenColor.TryParseValue(backgroundColor.Input.Text,out var backgroundHex)||foreground.SelectedItem is not ComboBoxItem{Tag:long foregroundId}||background.SelectedItem is not ComboBoxItem{Tag:long backgroundId})return null;
   // Untouched name and category keep their exact original text, so surrounding whitespace in a
   // stored name does not count as an edit. Edited values are trimmed.
-  var material=name.Text==original.Name?original.Name:name.Text.Trim();var group=category.Text==original.Category?original.Category:category.Text.Trim();return new MaterialEditRequest(original,material,group,body.Hex,transparent,shine,smooth,useAppearance.IsChecked==true,foregroundId,foregroundHex.Hex,backgroundId,backgroundHex.Hex,identityInputs.ToDictionary(p=>p.Key,p=>p.Value.Text));}
+  var materialName=name.Text==original.Name?original.Name:name.Text.Trim();var materialCategory=category.Text==original.Category?original.Category:category.Text.Trim();return new MaterialEditRequest(original,materialName,materialCategory,materialColor.Hex,transparent,shine,smooth,useAppearance.IsChecked==true,foregroundId,foregroundHex.Hex,backgroundId,backgroundHex.Hex,identityInputs.ToDictionary(p=>p.Key,p=>p.Value.Text));}
  /// <summary>
  /// Every original identity id is in the dictionary, because each one got an input in the
  /// constructor.

@@ -65,18 +65,18 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
  }
  public async Task<NativeStoredState>LoadAsync(CancellationToken cancellation)
  {
-  // readSucceeded means "outcome already classified". The outer catch only assigns a result when
+  // readClassified is set once the outcome is classified. The outer catch only assigns a result when
   // it is still false.
-  var observation=BeginObservation(NativeStoreStage.Read);var readSucceeded=false;
+  var observation=BeginObservation(NativeStoreStage.Read);var readClassified=false;
   try
   {
    try{await gate.WaitAsync(cancellation).ConfigureAwait(false);}
-   catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};readSucceeded=true;throw;}
-   catch{observation=observation with{Result=NativeStoreResult.GateFailure};readSucceeded=true;throw;}
+   catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};readClassified=true;throw;}
+   catch{observation=observation with{Result=NativeStoreResult.GateFailure};readClassified=true;throw;}
    try
    {
     // A missing file is not an error; it yields no state (null), as a new profile has none yet.
-    if(!File.Exists(path)){readSucceeded=true;return null;}
+    if(!File.Exists(path)){readClassified=true;return null;}
     observation=observation with{FilePresent=true};
     byte[]bytes;
     // The buffer is sized to the length at open time. Any further byte means the file grew
@@ -87,12 +87,12 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
     var plain=protector.Unprotect(bytes);
     try
     {
-     var state=NativeStateCodec.Decode(plain);observation=observation with{Result=NativeStoreResult.Completed};readSucceeded=true;return state;
-    }catch(NativeProtocolException){observation=observation with{Result=NativeStoreResult.ProtocolCorrupt};readSucceeded=true;throw;}catch{observation=observation with{Result=NativeStoreResult.Failed};readSucceeded=true;throw;}
+     var state=NativeStateCodec.Decode(plain);observation=observation with{Result=NativeStoreResult.Completed};readClassified=true;return state;
+    }catch(NativeProtocolException){observation=observation with{Result=NativeStoreResult.ProtocolCorrupt};readClassified=true;throw;}catch{observation=observation with{Result=NativeStoreResult.Failed};readClassified=true;throw;}
     finally{CryptographicOperations.ZeroMemory(plain);}
-   }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};readSucceeded=true;throw;}
+   }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};readClassified=true;throw;}
    catch(NativeStoreObservationException){throw;}
-   catch(Exception exception){if(readSucceeded)throw;observation=observation with{Result=cancellation.IsCancellationRequested?NativeStoreResult.Cancelled:exception is NativeProtocolException?NativeStoreResult.ProtocolCorrupt:NativeStoreResult.Failed};throw;}
+   catch(Exception exception){if(readClassified)throw;observation=observation with{Result=cancellation.IsCancellationRequested?NativeStoreResult.Cancelled:exception is NativeProtocolException?NativeStoreResult.ProtocolCorrupt:NativeStoreResult.Failed};throw;}
    finally{gate.Release();}
   }finally{FinishObservation(observation,cancellation);}
  }
@@ -100,13 +100,13 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
  public Task SaveAsync(NativeStoredState state,CancellationToken cancellation)=>WriteAsync(state,false,cancellation);
  async Task WriteAsync(NativeStoredState state,bool createOnly,CancellationToken cancellation)
  {
-  // writeSucceeded plays the same role as readSucceeded in LoadAsync.
-  var stage=createOnly?NativeStoreStage.Create:NativeStoreStage.Save;var observation=BeginObservation(stage);var writeSucceeded=false;
+  // writeClassified plays the same role as readClassified in LoadAsync.
+  var stage=createOnly?NativeStoreStage.Create:NativeStoreStage.Save;var observation=BeginObservation(stage);var writeClassified=false;
   try
   {
    try{await gate.WaitAsync(cancellation).ConfigureAwait(false);}
-   catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeSucceeded=true;throw;}
-   catch{observation=observation with{Result=NativeStoreResult.GateFailure};writeSucceeded=true;throw;}
+   catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeClassified=true;throw;}
+   catch{observation=observation with{Result=NativeStoreResult.GateFailure};writeClassified=true;throw;}
    try
    {
     Directory.CreateDirectory(root);
@@ -117,7 +117,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
     {
      byte[]protectedData;
      try{protectedData=protector.Protect(plain);}
-     catch{observation=observation with{Result=NativeStoreResult.ProtectionFailure};writeSucceeded=true;throw;}
+     catch{observation=observation with{Result=NativeStoreResult.ProtectionFailure};writeClassified=true;throw;}
      try
      {
       using(var file=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None,81920,RuntimeCompat.AsyncFileOptions))
@@ -125,15 +125,15 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
        await file.WriteAsync(protectedData,cancellation).ConfigureAwait(false);observation=observation with{ProtectedLength=protectedData.LongLength};await file.FlushAsync(cancellation).ConfigureAwait(false);
        observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow};
       }
-     }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeSucceeded=true;throw;}
-     catch(Exception){observation=observation with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=observation.ProtectedLength is null?NativeStoreResult.TemporaryWriteFailure:NativeStoreResult.TemporaryFlushFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation);}
+     }catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeClassified=true;throw;}
+     catch(Exception){observation=observation with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=observation.ProtectedLength is null?NativeStoreResult.TemporaryWriteFailure:NativeStoreResult.TemporaryFlushFailure};writeClassified=true;throw new NativeStoreObservationException(observation);}
      try
      {
       // In create mode the move does not overwrite, so an existing state file makes creation fail
       // instead of being replaced.
       if(createOnly)File.Move(temp,path);else File.Move(temp,path,true);
-      observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow,LastWriteUtc=File.GetLastWriteTimeUtc(path),Result=NativeStoreResult.Completed};writeSucceeded=true;
-     }catch{observation=observation with{FilePresent=File.Exists(temp)||File.Exists(path),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:File.Exists(path)?new FileInfo(path).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=NativeStoreResult.ReplaceFailure};writeSucceeded=true;throw new NativeStoreObservationException(observation);}
+      observation=observation with{FilePresent=true,ProtectedLength=protectedData.LongLength,ArtifactObservedUtc=DateTime.UtcNow,LastWriteUtc=File.GetLastWriteTimeUtc(path),Result=NativeStoreResult.Completed};writeClassified=true;
+     }catch{observation=observation with{FilePresent=File.Exists(temp)||File.Exists(path),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:File.Exists(path)?new FileInfo(path).Length:null,ArtifactObservedUtc=DateTime.UtcNow,Result=NativeStoreResult.ReplaceFailure};writeClassified=true;throw new NativeStoreObservationException(observation);}
     }
     finally
     {
@@ -149,9 +149,9 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
        File.Delete(temp);removal=removal with{FilePresent=false,Result=NativeStoreResult.Completed};removalComplete=true;
        // After a leftover temporary file is removed while a state file exists, a write whose
        // outcome is not yet classified is reported as CleanupFailure.
-       if(File.Exists(path)&&!writeSucceeded)
+       if(File.Exists(path)&&!writeClassified)
        {
-        observation=observation with{Result=NativeStoreResult.CleanupFailure};writeSucceeded=true;
+        observation=observation with{Result=NativeStoreResult.CleanupFailure};writeClassified=true;
         throw new NativeStoreObservationException(observation);
        }
       }
@@ -162,7 +162,7 @@ public sealed class AtomicProtectedNativeStore:INativeStateStore
       }finally{if(!removalComplete)removal=removal with{FilePresent=File.Exists(temp),ProtectedLength=File.Exists(temp)?new FileInfo(temp).Length:null,Result=NativeStoreResult.CleanupFailure};FinishObservation(removal,CancellationToken.None);}
      }
     }
-   }catch(NativeStoreObservationException){throw;}catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeSucceeded=true;throw;}catch(Exception){if(writeSucceeded)throw;observation=observation with{Result=cancellation.IsCancellationRequested?NativeStoreResult.Cancelled:NativeStoreResult.Failed};throw;}
+   }catch(NativeStoreObservationException){throw;}catch(OperationCanceledException){observation=observation with{Result=NativeStoreResult.Cancelled};writeClassified=true;throw;}catch(Exception){if(writeClassified)throw;observation=observation with{Result=cancellation.IsCancellationRequested?NativeStoreResult.Cancelled:NativeStoreResult.Failed};throw;}
    finally{gate.Release();}
   }finally{FinishObservation(observation,cancellation);}
  }

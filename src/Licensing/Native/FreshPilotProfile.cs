@@ -126,10 +126,10 @@ namespace Talnozo.Licensing.Native
                 // while the folder is still empty.
                 if (!written) { lease.AssertEmptyBeforeFirstState(); return Task.FromResult<NativeStoredState>(null); }
                 journal.VerifyOwned(); byte[] ciphertext = journal.ReadLast() ?? throw new PilotProfileRejectedException();
-                byte[] protectedBytes = protector.Unprotect(ciphertext);
+                byte[] plain = protector.Unprotect(ciphertext);
                 // The decrypted plaintext is zeroed whether decoding succeeds or fails.
-                try { var state = NativeStateCodec.Decode(protectedBytes); boundary.AssertBound(state.InstallationId); return Task.FromResult(state); }
-                finally { RuntimeCompat.ZeroMemory(protectedBytes); }
+                try { var state = NativeStateCodec.Decode(plain); boundary.AssertBound(state.InstallationId); return Task.FromResult(state); }
+                finally { RuntimeCompat.ZeroMemory(plain); }
             }
             catch { faulted = true; throw; }
         }

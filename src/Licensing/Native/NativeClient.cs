@@ -701,7 +701,7 @@ public sealed class NativeClient
             await SafeClearPendingAndLease().ConfigureAwait(false);
             return new NativeResult(NativeOutcome.ProtocolError);
         }
-        catch (Exception app) when (LocalFailure(app))
+        catch (Exception failure) when (LocalFailure(failure))
         {
             return new NativeResult(NativeOutcome.Unavailable, "local_state_unavailable");
         }
@@ -828,7 +828,7 @@ public sealed class NativeClient
             await SafeClearPendingAndLease().ConfigureAwait(false);
             return new NativeResult(NativeOutcome.ProtocolError);
         }
-        catch (Exception app) when (LocalFailure(app))
+        catch (Exception failure) when (LocalFailure(failure))
         {
             return new NativeResult(NativeOutcome.Unavailable, "local_state_unavailable");
         }
@@ -1023,7 +1023,7 @@ public sealed class NativeClient
             return new NativeResult(NativeOutcome.Cancelled,
                 "remote_unconfirmed");
         }
-        catch (Exception app) when (LocalFailure(app))
+        catch (Exception failure) when (LocalFailure(failure))
         {
             return new NativeResult(NativeOutcome.Unavailable, "local_state_unavailable");
         }
@@ -1346,7 +1346,7 @@ public sealed class NativeClient
             return new NativeResult(NativeOutcome.Cancelled,
                 "remote_unconfirmed");
         }
-        catch (Exception app) when (LocalFailure(app))
+        catch (Exception failure) when (LocalFailure(failure))
         {
             return new NativeResult(NativeOutcome.Unavailable, "local_state_unavailable");
         }

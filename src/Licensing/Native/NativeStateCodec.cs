@@ -14,17 +14,16 @@ public static class NativeStateCodec
  static object Receipt(SessionReceipt r)=>new{session_id=r.SessionId,user_id=r.UserId,installation_id=r.InstallationId,created_at=r.CreatedAt,expires_at=r.ExpiresAt,repeated=r.Repeated,device_id=r.DeviceId,license=License(r.License)};
  public static byte[] Encode(NativeStoredState state)
  {
-  var root_dictionary=new Dictionary<string,object?>();
+  var root=new Dictionary<string,object?>();
   // Picks the lowest root schema that can hold the state. Runtime identity needs 4; quarantine, a
   // start attempt or browser-mode pairing need 3; reconciliation alone needs 2; otherwise 1.
   // Decode accepts exactly the key set of the chosen schema.
-  root_dictionary["schema"]=state.RuntimeIdentity is not null?4:state.Quarantined||state.StartAttempt is not null||state.Pending?.Receipt.BrowserMode==true?3:state.Reconciliation is not null?2:1;
-  root_dictionary["installation_id"]=state.InstallationId;
-  root_dictionary["last_seen_utc"]=state.LastSeenUtc;
-  root_dictionary["pending"]=state.Pending is null?null:new{receipt=Start(state.Pending.Receipt),verifier=state.Pending.Verifier,state=state.Pending.State,secret=state.Pending.Secret,local_deadline=state.Pending.LocalDeadline,last_poll_at=state.Pending.LastPollAt};
-  root_dictionary["session"]=state.Session is null?null:new{receipt=Receipt(state.Session.Receipt),secret=state.Session.Secret};root_dictionary["operation"]=state.Operation is null?null:new{action=state.Operation.Action,request_id=state.Operation.RequestId};
-  root_dictionary["cached_lease"]=state.CachedLease;root_dictionary["retry_not_before"]=state.RetryNotBefore;
-  var root=root_dictionary;
+  root["schema"]=state.RuntimeIdentity is not null?4:state.Quarantined||state.StartAttempt is not null||state.Pending?.Receipt.BrowserMode==true?3:state.Reconciliation is not null?2:1;
+  root["installation_id"]=state.InstallationId;
+  root["last_seen_utc"]=state.LastSeenUtc;
+  root["pending"]=state.Pending is null?null:new{receipt=Start(state.Pending.Receipt),verifier=state.Pending.Verifier,state=state.Pending.State,secret=state.Pending.Secret,local_deadline=state.Pending.LocalDeadline,last_poll_at=state.Pending.LastPollAt};
+  root["session"]=state.Session is null?null:new{receipt=Receipt(state.Session.Receipt),secret=state.Session.Secret};root["operation"]=state.Operation is null?null:new{action=state.Operation.Action,request_id=state.Operation.RequestId};
+  root["cached_lease"]=state.CachedLease;root["retry_not_before"]=state.RetryNotBefore;
   // Schema 3 and 4 must always carry these keys, even when null, because Decode requires the full
   // key list for those versions.
   if((int)root["schema"]!>=3){root["quarantined"]=state.Quarantined;root["browser_mode"]=state.Pending?.Receipt.BrowserMode==true;root["start_attempt"]=state.StartAttempt is null?null:new{verifier=state.StartAttempt.Verifier,state=state.StartAttempt.State,secret=state.StartAttempt.Secret,started_at=state.StartAttempt.StartedAt};root["reconciliation"]=null;}
