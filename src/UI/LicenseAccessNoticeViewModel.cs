@@ -66,7 +66,7 @@ public sealed class LicenseAccessNoticeViewModel : Observable, IDisposable
         this.controller = controller;
         this.features = features;
         this.openSettings = openSettings;
-        // The third delegate publishes a Network notice for the current feature; the guard mirrors
+        // The second delegate publishes a Network notice for the current feature; the guard mirrors
         // the checks at the top of RunPrimary so the button disables while work runs.
         Primary = new AsyncCommand(_ => RunPrimary(), _ => Publish(feature, LicenseAccessNoticeKind.Network), _ => !disposed && Visible && ShowPrimary && !Busy);
         Close = new Command(_ => Dismiss(), _ => !disposed && Visible);

@@ -21,8 +21,8 @@ public sealed class NativeAccountBackend(
         ? client.UseRuntimeIdentity()
         : client.BindExpectedSubject(expectedOwner);
     /// <summary>
-    /// In general-account mode this can be null until a runtime subject is bound. Line 61 treats
-    /// null as not owned.
+    /// In general-account mode this can be null until a runtime subject is bound. The identityOwned
+    /// check treats null as not owned.
     /// </summary>
     private string requiredSubject => generalAccount ? client.RuntimeBoundSubject! : fixedSubject;
     private PairingIdentityContext? identityContext;
@@ -88,7 +88,7 @@ public sealed class NativeAccountBackend(
             ? client.CaptureTrialHistory(false)
             : null;
         // This compares against the session id from the previous snapshot, so it must run before
-        // line 80 overwrites it. A new session discards the cached trial expiration.
+        // lastLicenseSession is overwritten below. A new session discards the cached trial expiration.
         if (trialHistory is null || lastLicenseSession != saved.Session?.Receipt.SessionId)
             trialExpiration = null;
         // Rebuilt only when the trial statement changes, so repeated snapshots reuse one
@@ -96,7 +96,7 @@ public sealed class NativeAccountBackend(
         if (trialHistory is not null && (trialExpiration is null || trialExpiration.StatementId != trialHistory.StatementId))
             trialExpiration = new VerifiedTrialExpiration(trialHistory, saved.Session!.Receipt.ExpiresAt, presentationTime);
         // The cached licence is dropped on loss of ownership, reconciliation, revocation or a
-        // session change. This must also precede line 80.
+        // session change. This must also precede the lastLicenseSession update.
         if (!identityOwned || saved.Session is null || saved.Reconciliation is not null ||
             saved.Session.Receipt.License?.State == "revoked" || lastLicenseSession != saved.Session.Receipt.SessionId)
             lastLicense = null;

@@ -1315,11 +1315,11 @@ public sealed class NativeClient
                     await Save(cancellation).ConfigureAwait(false);
                     return new NativeResult(NativeOutcome.Verified);
                 }
-                var failure2 = await Failed(response, cancellation).ConfigureAwait(false);
-                if (!failure2.Retryable) { state.Operation = null; await Save(cancellation).ConfigureAwait(false); return failure2.Result; }
-                if (attempt + 1 == retry.MaximumAttempts) return failure2.Result;
-                long target = Now + Math.Max(5, failure2.RetryAfter ?? retry.Backoff(attempt));
-                if (!await WaitUntil(target, session.Receipt.ExpiresAt, cancellation).ConfigureAwait(false)) return failure2.Result;
+                var replyFailure = await Failed(response, cancellation).ConfigureAwait(false);
+                if (!replyFailure.Retryable) { state.Operation = null; await Save(cancellation).ConfigureAwait(false); return replyFailure.Result; }
+                if (attempt + 1 == retry.MaximumAttempts) return replyFailure.Result;
+                long target = Now + Math.Max(5, replyFailure.RetryAfter ?? retry.Backoff(attempt));
+                if (!await WaitUntil(target, session.Receipt.ExpiresAt, cancellation).ConfigureAwait(false)) return replyFailure.Result;
             }
             return new NativeResult(NativeOutcome.Unavailable);
         }
